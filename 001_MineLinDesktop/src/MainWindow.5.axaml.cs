@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace MineLin.Desktop;
+
+public partial class MainWindow : Window
+{
+}

@@ -1,0 +1,188 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.Versioning;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Platform;
+using MineLin.Core;
+using LibVLCSharp.Avalonia;
+using LibVLCSharp.Shared;
+
+namespace MineLin.Desktop
+{
+    public partial class MainWindow : Window
+    {
+        Control BuildEpisodeRow()
+        {
+            var panel = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("64,*"),
+                Background = Brushes.Transparent,
+                Margin = new Thickness(0, 3, 0, 3)
+            };
+            // Direct plus Bubble lets taps on the text children still reach the row handler.
+            panel.AddHandler(InputElement.TappedEvent, PanelEpisodeTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+            // An empty binding sets Tag to the episode item itself, which the tap handler can
+            // read.
+            panel.Bind(Control.TagProperty, new ReflectionBinding());
+
+            var label = new TextBlock { FontWeight = FontWeight.SemiBold };
+            label.Bind(TextBlock.TextProperty, new ReflectionBinding("Label"));
+            label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("AppAccentBrush"));
+            panel.Children.Add(label);
+
+            var title = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap };
+            Grid.SetColumn(title, 1);
+            title.Bind(TextBlock.TextProperty, new ReflectionBinding("Title"));
+            // The playing class follows the item's Playing value to highlight the current episode.
+            title.BindClass("playing", new ReflectionBinding("Playing"), null!);
+            panel.Children.Add(title);
+
+            return panel;
+        }
+    }
+
+    public sealed class MaterialIcon : PathIcon
+    {
+        public static readonly StyledProperty<string> IconNameProperty =
+            AvaloniaProperty.Register<MaterialIcon, string>(nameof(IconName), "");
+        /// <summary>
+        /// The icon table loads once per process, on first use of the type.
+        /// </summary>
+        static readonly System.Collections.Generic.Dictionary<string, string> Paths = Read();
+        /// <summary>
+        /// Styles written for PathIcon keep applying to this subclass.
+        /// </summary>
+        protected override Type StyleKeyOverride => typeof(PathIcon);
+        public string IconName { get => GetValue(IconNameProperty); set => SetValue(IconNameProperty, value); }
+        static System.Collections.Generic.Dictionary<string, string> Read()
+        {
+            using var stream = AssetLoader.Open(new Uri("avares://MineLin/Assets/material-icons.json"));
+            return System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(stream) ?? new System.Collections.Generic.Dictionary<string, string>();
+        }
+        public MaterialIcon()
+        {
+            Width = 20;
+            Height = 20;
+        }
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+        {
+            base.OnPropertyChanged(change);
+            // An unknown or empty name leaves the previous Data unchanged.
+            if (change.Property == IconNameProperty && Paths.TryGetValue(IconName, out var path) && path.Length > 0) Data = Geometry.Parse(path);
+        }
+    }
+
+    public sealed class NetworkPolicy(AppPreferences preferences)
+    {
+        NetworkCost cached = NetworkCost.Unknown;
+        long checkedAt;
+        Task<NetworkCost>? pending;
+
+        public async Task<NetworkCost> Cost()
+        {
+            // An explicit free or metered setting overrides detection and skips the cache.
+            var policy = preferences.String("networkType", "auto");
+            if (policy == "free") return NetworkCost.Unmetered;
+            if (policy == "metered") return NetworkCost.Metered;
+            // A zero checkedAt means no detection has finished yet, so the first call always
+            // detects; after that a result is reused for 30 seconds.
+            if (Environment.TickCount64 - checkedAt < 30_000 && checkedAt > 0) return cached;
+            // Concurrent callers share one detection instead of each starting its own.
+            pending ??= Detect();
+            try
+            {
+                cached = await pending;
+                checkedAt = Environment.TickCount64;
+                return cached;
+            }
+            finally { pending = null; }
+        }
+
+        async Task<NetworkCost> Detect()
+        {
+            if (OperatingSystem.IsWindows()) return await Task.Run(Windows);
+            if (OperatingSystem.IsLinux() && File.Exists("/usr/bin/nmcli"))
+            {
+                var startInfo = new ProcessStartInfo("/usr/bin/nmcli")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    CreateNoWindow = true
+                };
+                foreach (var argument in new[] { "-t", "-f", "GENERAL.STATE,GENERAL.METERED", "device", "show" })
+                    startInfo.ArgumentList.Add(argument);
+                // Forces untranslated output so the English "connected", "yes" and "no" strings
+                // match.
+                startInfo.Environment["LC_ALL"] = "C";
+                try
+                {
+                    using var process = Process.Start(startInfo);
+                    if (process is null) return NetworkCost.Unknown;
+                    // Both pipes are drained while the process runs so a full buffer cannot block
+                    // it before exit.
+                    var completed = process.StandardOutput.ReadToEndAsync();
+                    var errors = process.StandardError.ReadToEndAsync();
+                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+                    try { await process.WaitForExitAsync(timeout.Token); }
+                    catch (OperationCanceledException) { process.Kill(); return NetworkCost.Unknown; }
+                    await errors;
+                    // nmcli's terse output separates devices with a blank line; only connected
+                    // devices count, and a device lacking a METERED line yields an empty string.
+                    var devices = (await completed).Split("\n\n").Where(s => s.Contains("100 (connected)")).Select(s => s.Split('\n').FirstOrDefault(x => x.StartsWith("GENERAL.METERED:")) ?? "").ToArray();
+                    // Any metered connected device makes the whole connection metered.
+                    if (devices.Any(s => s.EndsWith(":yes") || s.EndsWith(":guess-yes"))) return NetworkCost.Metered;
+                    // Unmetered needs at least one connected device, and every one of them must
+                    // report no; anything else falls through to Unknown.
+                    if (devices.Length > 0 && devices.All(s => s.EndsWith(":no") || s.EndsWith(":guess-no"))) return NetworkCost.Unmetered;
+                }
+                catch (Exception ex) when (ex is Win32Exception or IOException) { }
+            }
+            return NetworkCost.Unknown;
+        }
+
+        [SupportedOSPlatform("windows")]
+        static NetworkCost Windows()
+        {
+            object? manager = null;
+            try
+            {
+                manager = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"))!);
+                if (manager is not INetworkCostManager costManager) return NetworkCost.Unknown;
+                costManager.GetCost(out var cost, 0);
+                return Classify(cost);
+            }
+            catch (System.Runtime.InteropServices.COMException) { return NetworkCost.Unknown; }
+            finally { if (manager is not null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(manager); }
+        }
+
+        /// <summary>
+        /// Any flag in 0x40006 means metered; with none of them, bit 1 alone means unmetered and no
+        /// bits means unknown. Example: 0x1 gives Unmetered, 0x5 gives Metered.
+        /// </summary>
+        public static NetworkCost Classify(uint flags) =>
+            (flags & 0x40006) switch
+            {
+                0 => (flags & 1) == 0 ? NetworkCost.Unknown : NetworkCost.Unmetered,
+                _ => NetworkCost.Metered
+            };
+
+        [System.Runtime.InteropServices.ComImport]
+        [System.Runtime.InteropServices.Guid("DCB00008-570F-4A9B-8D69-199FDBA5723B")]
+        [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+        interface INetworkCostManager { void GetCost(out uint cost, nint destination); }
+    }
+}
