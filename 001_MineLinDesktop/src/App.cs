@@ -7,8 +7,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using MineLin.Desktop.Views;
-using MineLin.Development;
 
 namespace MineLin.Desktop;
 
@@ -49,7 +47,7 @@ public partial class App : Application
 				// earlier runs and from the user's data.
 				var model = new MainModel(null, Path.Combine(Path.GetTempPath(),
 					"MineLin-verify-" + Guid.NewGuid()), null);
-				var verifyWindow = new MainWindow(model, verification: true);
+				var verifyWindow = new MainWindow(model);
 				desktop.MainWindow = verifyWindow;
 
 				// Opened can fire again if the window is reshown; this flag keeps the probes to a

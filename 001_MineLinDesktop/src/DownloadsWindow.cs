@@ -87,7 +87,7 @@ public sealed class DownloadsWindow : Window
                     // Writing the copy over the app's own offline file would truncate the source
                     // before it is read, so that target is refused.
                     if (local is not null && Path.GetFullPath(local) == Path.GetFullPath(new Uri(store.Offline(row.Id).Url).LocalPath))
-                        throw new SourceException("Wybierz inny plik docelowy niż oryginalny plik aplikacji.", SourceError.Invalid);
+                        throw new SourceException("Wybierz inny plik docelowy niż oryginalny plik aplikacji.", SourceError.Other);
                     notice.Text = "Zapisywanie kopii…";
                     // Opened outside the try so the stream exists for disposal whatever Export
                     // does.
@@ -112,7 +112,7 @@ public sealed class DownloadsWindow : Window
             }
             else
             {
-                if (row.State is DownloadState.Waiting or DownloadState.Running) Add("Wstrzymaj", () => { store?.Pause(row.Id); return Task.CompletedTask; });
+                if (row.State is DownloadState.Queued or DownloadState.Running) Add("Wstrzymaj", () => { store?.Pause(row.Id); return Task.CompletedTask; });
                 else Add("Ponów / wznów", () => model.EnqueueDownload(row.Entry));
             }
             // A completed entry only loses its file; an unfinished one is cancelled as well, and

@@ -26,7 +26,7 @@ public sealed class GuideWindow : Window
         var root = new Grid { ColumnDefinitions = new("260,*"), Margin = new(20), ColumnSpacing = 20 }; var channels = new ListBox { ItemsSource = model.Channels };
         root.Children.Add(channels);
         var main = new Grid { RowDefinitions = new("Auto,Auto,Auto,*,Auto"), RowSpacing = 12 }; Grid.SetColumn(main, 1); root.Children.Add(main); main.Children.Add(heading);
-        var search = new TextBox { PlaceholderText = "Szukaj emisji we wszystkich pobranych kanałach…", Text = model.Query }; Grid.SetRow(search, 1); main.Children.Add(search);
+        var search = new TextBox { Watermark = "Szukaj emisji we wszystkich pobranych kanałach…", Text = model.Query }; Grid.SetRow(search, 1); main.Children.Add(search);
         // Two or more non-blank characters switch the list to matches across all channels; shorter
         // text shows the selected channel's known guide, or an empty list before any channel is
         // picked.
@@ -45,11 +45,11 @@ public sealed class GuideWindow : Window
             return panel;
         });
         var actions = new WrapPanel { Orientation = Orientation.Horizontal }; Grid.SetRow(actions, 4); main.Children.Add(actions);
-        var play = new Button { Content = "Oglądaj kanał" }; play.Click += async (_, _) => { if (programmes.SelectedItem is ProgrammeMatch match) await model.Play(match.Channel, catalogue: false, preloadFuture: false); else if (selected is not null) await model.Play(selected, catalogue: false, preloadFuture: false); }; actions.Children.Add(play);
+        var play = new Button { Content = "Oglądaj kanał" }; play.Click += async (_, _) => { if (programmes.SelectedItem is ProgrammeMatch match) await model.Play(match.Channel, fromStart: false, offline: false); else if (selected is not null) await model.Play(selected, fromStart: false, offline: false); }; actions.Children.Add(play);
         // In search results the reminder uses the match's channel, otherwise the channel picked on
         // the left; without a selected broadcast the user gets a prompt instead.
         var remind = new Button { Content = "Przypomnij" }; remind.Click += (_, _) => { if (((programmes.SelectedItem as ProgrammeMatch)?.Channel ?? selected) is { } channel && ((programmes.SelectedItem as ProgrammeMatch)?.Programme ?? programmes.SelectedItem as Programme) is { } programme) new RemindersWindow(model, channel, programme).Show(this); else progress.Text = "Wybierz audycję na liście."; }; actions.Children.Add(remind);
-        var rescan = new Button { Content = "Odśwież ramówkę" }; rescan.Click += async (_, _) => await model.ScanGuide(force: true); actions.Children.Add(rescan);
+        var rescan = new Button { Content = "Odśwież ramówkę" }; rescan.Click += async (_, _) => await model.ScanGuide(refresh: true); actions.Children.Add(rescan);
         var stop = new Button { Content = "Zatrzymaj pobieranie" }; stop.Click += (_, _) => model.CancelGuideScan(); actions.Children.Add(stop);
         foreach (var button in actions.Children.OfType<Button>()) button.Margin = new(0, 0, 10, 8);
         channels.SelectionChanged += async (_, _) =>
@@ -71,7 +71,7 @@ public sealed class GuideWindow : Window
         // download and channel load are stopped with it.
         Closed += (_, _) => { model.PropertyChanged -= ModelChanged; model.CancelGuideScan(); selection.Cancel(); selection.Dispose(); };
         // Channels are rebound after the scan so the list reflects what the scan produced.
-        Opened += async (_, _) => { await model.ScanGuide(force: false); channels.ItemsSource = model.Channels; };
+        Opened += async (_, _) => { await model.ScanGuide(refresh: false); channels.ItemsSource = model.Channels; };
         Content = root;
     }
     /// <summary>

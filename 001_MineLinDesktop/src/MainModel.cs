@@ -176,7 +176,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
         Changed(nameof(HomeCardWidth)); Changed(nameof(HomePosterHeight));
     }
     public bool NavLive => mode == "catalog" && section == Section.Live;
-    public bool NavMovies => mode == "catalog" && section == Section.Movie;
+    public bool NavMovies => mode == "catalog" && section == Section.Movies;
     public bool NavSeries => mode == "catalog" && section == Section.Series;
     public bool NavFavorites => mode is "favorites" or "list";
     public bool NavHistory => mode == "history";
@@ -409,7 +409,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
     internal static string DefaultDataDirectory() =>
         File.Exists(Path.Combine(AppContext.BaseDirectory, "portable.flag"))
             ? Path.Combine(AppContext.BaseDirectory, "Dane")
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MineLin");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MineLin");
 
     /// <summary>
     /// Cancels whatever navigation, detail load or refresh is running and clears the error. Callers
@@ -445,7 +445,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
             "home" => "Start",
             "search" => "Szukaj",
             "history" => "Oglądaj dalej",
-            _ => target switch { Section.Live => "Telewizja na żywo", Section.Movie => "Filmy", _ => "Seriale" }
+            _ => target switch { Section.Live => "Telewizja na żywo", Section.Movies => "Filmy", _ => "Seriale" }
         };
         All();
         try
@@ -1156,12 +1156,12 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
     public async Task EnqueueDownload(Entry entry)
     {
         if (client.OfflineOnly)
-            throw new SourceException("Po odzyskaniu połączenia zaloguj się ponownie, aby pobierać materiały. Gotowe pliki nadal odtworzysz offline.", SourceError.Input);
+            throw new SourceException("Po odzyskaniu połączenia zaloguj się ponownie, aby pobierać materiały. Gotowe pliki nadal odtworzysz offline.", SourceError.Other);
         if (account is not { } current || Downloads is not { } downloads)
-            throw new SourceException("Najpierw zaloguj się.", SourceError.Input);
+            throw new SourceException("Najpierw zaloguj się.", SourceError.Other);
         // A film with several versions asks which one to download. Cancelling the choice cancels
         // the download.
-        if (entry.Url.Length > 0 && entry.Section == Section.Movie && Options(entry).Count > 1 && ChooseVersion is not null)
+        if (entry.Url.Length > 0 && entry.Section == Section.Movies && Options(entry).Count > 1 && ChooseVersion is not null)
         {
             var version = await ChooseVersion(Options(entry));
             if (version is null) return;
@@ -1170,33 +1170,33 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
         // With the single-connection limit on, downloading is refused while a non-file stream
         // plays.
         if (Preferences.Bool("singleConnection", false) && PlayingEntry?.Url is { } url && Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme != "file")
-            throw new SourceException("Zatrzymaj oglądanie przed pobieraniem albo wyłącz limit jednej transmisji w ustawieniach.", SourceError.Input);
+            throw new SourceException("Zatrzymaj oglądanie przed pobieraniem albo wyłącz limit jednej transmisji w ustawieniach.", SourceError.Other);
         if (Preferences.Bool("wifiOnly") && await network.Cost() != NetworkCost.Unmetered)
-            throw new SourceException("Pobieranie wymaga sieci bez limitu. Sprawdź rodzaj bieżącej sieci w ustawieniach.", SourceError.Input);
+            throw new SourceException("Pobieranie wymaga sieci bez limitu. Sprawdź rodzaj bieżącej sieci w ustawieniach.", SourceError.Other);
         // Entries without a URL are resolved again from the catalog, or from the series details
         // for episodes.
         if (entry.Url.Length == 0)
         {
-            if (entry.Section == Section.Movie)
+            if (entry.Section == Section.Movies)
             {
-                var rows = catalogs.GetValueOrDefault(Section.Movie) ?? await client.Catalog(current, Section.Movie);
-                entry = rows.FirstOrDefault(x => x.Key == entry.Key) ?? throw new SourceException("Tego materiału nie ma już w źródle.", SourceError.Input);
+                var rows = catalogs.GetValueOrDefault(Section.Movies) ?? await client.Catalog(current, Section.Movies);
+                entry = rows.FirstOrDefault(x => x.Key == entry.Key) ?? throw new SourceException("Tego materiału nie ma już w źródle.", SourceError.Other);
             }
             else
             {
                 var rows = catalogs.GetValueOrDefault(Section.Series) ?? await client.Catalog(current, Section.Series);
                 var serial = rows.FirstOrDefault(x => x.Id == entry.ParentId)
-                    ?? throw new SourceException("Tego serialu nie ma już w źródle.", SourceError.Input);
+                    ?? throw new SourceException("Tego serialu nie ma już w źródle.", SourceError.Other);
                 var info = await SeriesInfo(current, serial);
                 entry = info.Episodes.FirstOrDefault(x => x.Entry.Key == entry.Key)?.Entry
-                    ?? throw new SourceException("Tego odcinka nie ma już w źródle.", SourceError.Input);
+                    ?? throw new SourceException("Tego odcinka nie ma już w źródle.", SourceError.Other);
             }
         }
-        if (entry.Section == Section.Movie) entry = await client.Movie(current, entry);
+        if (entry.Section == Section.Movies) entry = await client.Movie(current, entry);
         // Resolution awaits the network, so the account and download store are checked again
         // before queueing.
         if (account != current || Downloads != downloads)
-            throw new SourceException("Konto zmieniło się. Wybierz materiał ponownie.", SourceError.Input);
+            throw new SourceException("Konto zmieniło się. Wybierz materiał ponownie.", SourceError.Other);
         downloads.Enqueue(entry);
         Changed(nameof(Downloads));
     }
@@ -1238,7 +1238,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
     {
         HomeShelves.Clear();
         if (library is null) return;
-        var movies = Rows(Section.Movie);
+        var movies = Rows(Section.Movies);
         var series = Rows(Section.Series);
         var channels = Rows(Section.Live);
         var home = HomeLibraryRules.Build(movies, series, channels, library.LastSession,
@@ -1257,6 +1257,8 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
             Shelf("Powiązane części · " + completed.Title, related.Parts);
             Shelf("Podobne do · " + completed.Title, related.Similar);
         }
+        // The home hero falls back to the first shelf title, so it is announced once the shelves are filled.
+        Changed(nameof(ActiveHero)); Changed(nameof(ShowHomeHero)); Changed(nameof(HeroTitle)); Changed(nameof(HeroPoster)); Changed(nameof(HeroMeta)); Changed(nameof(HeroPlot));
 
         void Shelf(string name, IEnumerable<Entry> rows)
         {
@@ -1293,7 +1295,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
     }
     public void AddReminder(Entry channel, Programme programme, bool daily)
     {
-        if (account is null) throw new SourceException("Najpierw zaloguj się.", SourceError.Input);
+        if (account is null) throw new SourceException("Najpierw zaloguj się.", SourceError.Other);
         reminders.Add(account.Identity, channel, programme,
             int.TryParse(Preferences.String("lead", "5"), out var m) ? m : 5, daily, DateTimeOffset.Now);
     }
@@ -1333,7 +1335,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
     public void ToggleDefaultList(Entry entry) { library?.ToggleGroup(Options(ListTarget(entry))); Filter(); All(); }
     public WatchList CreateWatchList(string name, bool channels, Entry? entry = null)
     {
-        if (library is null) throw new SourceException("Najpierw zaloguj się.", SourceError.Input);
+        if (library is null) throw new SourceException("Najpierw zaloguj się.", SourceError.Other);
         var list = library.CreateList(name, channels, entry is null ? null : Options(ListTarget(entry)));
         All();
         return list;
@@ -1354,7 +1356,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
         else
         {
             activeMediaList = list?.Id;
-            await Navigate(Section.Movie, list is null ? "favorites" : "list");
+            await Navigate(Section.Movies, list is null ? "favorites" : "list");
         }
         All();
     }
@@ -1374,8 +1376,8 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
     {
         var keys = Channels.Select(x => x.Key).ToArray();
         library?.OrderChannels(ChannelLineup.Move(keys, Canonical(entry), position));
-        // A manual move only shows under the provider's order, so the sort is switched to it.
-        SelectedSort = "Kolejność dostawcy";
+        // A manual move only shows under the provider's order, so the channels' sort is switched to it.
+        Preferences.Put(CatalogRules.SortSetting(Section.Live), "default");
         Changed(nameof(Channels)); All();
     }
     public void ResetChannelOrder()
@@ -1432,9 +1434,9 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
     }
     public async Task<string?> ChangePassword(string current, string replacement, string repeated)
     {
-        if (client.OfflineOnly) throw new SourceException("Zmiana hasła wymaga ponownego zalogowania online.", SourceError.Input);
-        var old = account ?? throw new SourceException("Najpierw zaloguj się do MineLin.", SourceError.Input);
-        if (replacement != repeated) throw new SourceException("Nowe hasła nie są takie same.", SourceError.Input);
+        if (client.OfflineOnly) throw new SourceException("Zmiana hasła wymaga ponownego zalogowania online.", SourceError.Other);
+        var old = account ?? throw new SourceException("Najpierw zaloguj się do MineLin.", SourceError.Other);
+        if (replacement != repeated) throw new SourceException("Nowe hasła nie są takie same.", SourceError.Other);
         using var api = new AccountPasswordClient();
         await api.Change(old, current, replacement);
         var updated = old with { Password = replacement };

@@ -173,6 +173,8 @@ public partial class MainWindow
         // for the same entry do nothing.
         if (playingKey == panelPlayingKey) return;
         panelPlayingKey = playingKey;
+        // A new material starts without the subtitle timing set for the one before.
+        SubtitleDelay.Clear();
         if (chrome.Panel == "channels")
         {
             model.RefreshPanelChannels();
@@ -210,10 +212,12 @@ public partial class MainWindow
         }
         else
         {
+            // Taken before the sizes change, as each change records the current size anew.
+            var size = normalSize;
             MinWidth = 920;
             MinHeight = 620;
-            Width = normalSize.Width;
-            Height = normalSize.Height;
+            Width = size.Width;
+            Height = size.Height;
             Topmost = false;
         }
         VolumeBar.IsVisible = TimeInfo.IsVisible = SeekButtons.IsVisible = !compact;

@@ -19,13 +19,15 @@ public partial class MainWindow : Window
     IDataTemplate Card()
     {
         return new FuncDataTemplate<object>((o,_)=>{
-            // Width and height bind through $parent[Window].DataContext rather than the item,
+            // Width and height bind through the window's DataContext rather than the item,
             // because the card sizes live on the window's data context and the item only supplies
-            // Poster, Title and Subtitle.
-            var poster=new Poster(); poster[!Poster.UrlProperty]=new Avalonia.Data.Binding("Poster"); poster[!HeightProperty]=new Avalonia.Data.Binding("$parent[Window].DataContext.HomePosterHeight");
+            // Poster, Title and Subtitle. A path like "$parent[Window]" cannot be resolved in code,
+            // so the window is found through RelativeSource.
+            Avalonia.Data.Binding OnWindow(string path) => new(path) { RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } };
+            var poster=new Poster(); poster[!Poster.UrlProperty]=new Avalonia.Data.Binding("Poster"); poster[!HeightProperty]=OnWindow("DataContext.HomePosterHeight");
             // The Tag binding with no path holds the whole item, which EntryClick reads to know
             // which entry was opened.
-            var b=new Button { [!TagProperty]=new Avalonia.Data.Binding(), [!WidthProperty]=new Avalonia.Data.Binding("$parent[Window].DataContext.HomeCardWidth"), [!HeightProperty]=new Avalonia.Data.Binding("$parent[Window].DataContext.HomePosterHeight"), Padding=new Thickness(0), Margin=new Thickness(0,0,16,8), Background=new SolidColorBrush(Color.Parse("#0e141e")), CornerRadius=new CornerRadius(12), BorderBrush=new SolidColorBrush(Color.Parse("#33ffffff")), BorderThickness=new Thickness(1), HorizontalContentAlignment=HorizontalAlignment.Stretch, VerticalContentAlignment=VerticalAlignment.Stretch,
+            var b=new Button { [!TagProperty]=new Avalonia.Data.Binding(), [!WidthProperty]=OnWindow("DataContext.HomeCardWidth"), [!HeightProperty]=OnWindow("DataContext.HomePosterHeight"), Padding=new Thickness(0), Margin=new Thickness(0,0,16,8), Background=new SolidColorBrush(Color.Parse("#0e141e")), CornerRadius=new CornerRadius(12), BorderBrush=new SolidColorBrush(Color.Parse("#33ffffff")), BorderThickness=new Thickness(1), HorizontalContentAlignment=HorizontalAlignment.Stretch, VerticalContentAlignment=VerticalAlignment.Stretch,
                 Content=new Border { CornerRadius=new CornerRadius(11), ClipToBounds=true, Child=new Grid { Children={
                     poster,
                     new Border { Background=new LinearGradientBrush { StartPoint=new RelativePoint(.5,0,RelativeUnit.Relative), EndPoint=new RelativePoint(.5,1,RelativeUnit.Relative), GradientStops={ new GradientStop(Color.Parse("#14000000"),0), new GradientStop(Color.Parse("#38080d14"),.45), new GradientStop(Color.Parse("#f0070b12"),1) } } },

@@ -142,7 +142,7 @@ public partial class MainWindow
     {
         // With no playback, both track lists are empty, so the menu shows "Napisy · brak" and
         // leaves out the audio section.
-        var subtitles = model.Playback?.SpuTracks ?? [];
+        var subtitles = model.Playback?.SubtitleTracks ?? [];
         if (subtitles.Count == 0)
         {
             yield return Heading("Napisy · brak");
@@ -165,7 +165,7 @@ public partial class MainWindow
                         $"Napisy {index + 1}"),
                     ToggleType = MenuItemToggleType.Radio,
                     GroupName = "sub",
-                    IsChecked = track.Id == model.Playback!.SpuId
+                    IsChecked = track.Id == model.Playback!.CurrentSubtitle
                 };
                 item.Click += (_, _) => Guard(() => model.SubtitleTrack(track));
                 yield return item;
@@ -188,7 +188,7 @@ public partial class MainWindow
                     Header = Track(track, "Polski", $"Ścieżka {index + 1}"),
                     ToggleType = MenuItemToggleType.Radio,
                     GroupName = "audio",
-                    IsChecked = track.Id == model.Playback!.AudioId
+                    IsChecked = track.Id == model.Playback!.CurrentAudio
                 };
                 item.Click += (_, _) => Guard(() => model.AudioTrack(track));
                 yield return item;
@@ -383,11 +383,11 @@ public partial class MainWindow
         if (action == PlayerAction.None) return;
         // Escape is left out so that pressing it does not bring back the overlay it is meant to
         // dismiss.
-        if (action != PlayerAction.Back) OverlayActivity();
+        if (action != PlayerAction.Escape) OverlayActivity();
 
         switch (action)
         {
-            case PlayerAction.PlayPause: TogglePause(); break;
+            case PlayerAction.TogglePause: TogglePause(); break;
             case PlayerAction.SeekBack: Seek(-1); break;
             case PlayerAction.SeekForward: Seek(1); break;
             case PlayerAction.VolumeUp: ChangeVolume(1); break;
@@ -396,26 +396,26 @@ public partial class MainWindow
             case PlayerAction.Fullscreen: Fullscreen(); break;
             case PlayerAction.Subtitles: ToggleSubtitles(); break;
             case PlayerAction.Info: ToggleInfo(); break;
-            case PlayerAction.NextChannel: Guard(() => model.ChangeChannel(1)); break;
-            case PlayerAction.PreviousChannel: Guard(() => model.ChangeChannel(-1)); break;
-            case PlayerAction.NextEpisode: Guard(() => model.PlayNextItem()); break;
-            case PlayerAction.PreviousEpisode: Guard(() => model.PlayPreviousItem()); break;
+            case PlayerAction.ChannelUp: Guard(() => model.ChangeChannel(1)); break;
+            case PlayerAction.ChannelDown: Guard(() => model.ChangeChannel(-1)); break;
+            case PlayerAction.Next: Guard(() => model.PlayNextItem()); break;
+            case PlayerAction.Previous: Guard(() => model.PlayPreviousItem()); break;
             case PlayerAction.LastChannel: Guard(() => model.LastChannel()); break;
-            case PlayerAction.List:
+            case PlayerAction.ListPanel:
                 if (model.HasPlayerList) TogglePanel(ListTab);
                 break;
-            case PlayerAction.Guide:
+            case PlayerAction.GuidePanel:
                 TogglePanel("guide");
                 break;
             // Each Escape removes one layer, in the order chrome.Escape decides. Only when nothing
             // is left to close does it navigate back.
-            case PlayerAction.Back:
+            case PlayerAction.Escape:
                 // Escape steps back one layer at a time.
                 switch (chrome.Escape(QualityInfo.IsVisible, fullscreen))
                 {
                     case EscapeStep.ClosePanel: ApplyPanel(); break;
-                    case EscapeStep.ClosePanelAndInfo: ToggleInfo(); break;
-                    case EscapeStep.LeaveFullscreen: ExitFullscreen(true); break;
+                    case EscapeStep.CloseInfo: ToggleInfo(); break;
+                    case EscapeStep.ExitFullscreen: ExitFullscreen(true); break;
                     default: model.Back(); break;
                 }
                 break;

@@ -63,6 +63,7 @@ public partial class MainWindow : Window
         this.model = model;
         DataContext = model;
         VideoSurface.DataContext = model;
+        ApplyTemplates();
         PropertyChanged += (_, _) =>
         {
             // Bounds is an empty rect until the first layout pass, so size bookkeeping is skipped
@@ -93,7 +94,7 @@ public partial class MainWindow : Window
         model.ConfirmMeteredPlayback = ConfirmMeteredPlaybackAsync;
         clockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         // Ticks every second so the current programme shown for playback stays up to date.
-        clockTimer.Tick += (_, _) => model.Playback?.RefreshProgramme();
+        clockTimer.Tick += (_, _) => model.UpdateClock();
         clockTimer.Start();
         model.Preferences.Changed += key =>
         {
@@ -101,7 +102,7 @@ public partial class MainWindow : Window
             {
                 chrome.UiSeconds = model.Preferences.ControlsSeconds;
             }
-            else if (key is "playerHost" or "volume" or "normalization" or "tvChrome" or "videoQuality")
+            else if (key is "theme" or "accent" or "font" or "*")
             {
                 ApplyPreferences();
             }
@@ -137,9 +138,17 @@ public partial class MainWindow : Window
             {
                 observed.SetVolume(model.Volume);
             }
-            if (update.PropertyName == nameof(MainModel.PlaybackError))
+            if (update.PropertyName == nameof(MainModel.Error))
             {
-                ShowError(model.PlaybackError);
+                ShowError(model.Error);
+            }
+            // A new or gone player (sign-in, logout) and every change of what plays or which view
+            // shows reach the window here.
+            if (update.PropertyName is null or nameof(MainModel.Playback))
+            {
+                Observe(model.Playback);
+                PlayingChanged();
+                UpdateChrome();
             }
         };
         SeekBar.AddHandler(PointerPressedEvent, (_, args) =>
@@ -159,26 +168,27 @@ public partial class MainWindow : Window
         }, RoutingStrategies.Tunnel);
         SeekBar.AddHandler(PointerReleasedEvent, (_, _) =>
         {
-            // Keeps the released value inside 0..1000, the range the seek bar uses, before
-            // dragging ends.
-            SeekBar.Value = Math.Max(0, Math.Min(1000, SeekBar.Value));
+            // The released value (milliseconds, the bar's range is the duration) is where playback
+            // goes before dragging ends.
+            observed?.Seek((long)SeekBar.Value);
             observed?.ExitDragging();
             seeking = false;
         }, RoutingStrategies.Tunnel);
         overlayTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         overlayTimer.Tick += (_, _) =>
         {
-            // When the window is minimised during playback with background audio enabled (the
-            // default), the window is hidden and audio keeps playing. This check runs on every 250
+            // When the window is minimised during playback with background audio chosen in the
+            // settings, the window is hidden and audio keeps playing. This check runs on every 250
             // ms tick.
-            if (WindowState == WindowState.Minimized && model.Playback?.IsPlaying == true && model.Preferences.Bool("backgroundAudio", true))
+            if (WindowState == WindowState.Minimized && model.Playback?.IsPlaying == true && model.Preferences.String("backgroundPlayback") == "audio")
             {
                 model.Playback.SetBackgroundAudio(true);
                 Hide();
             }
             // Any non-minimised state while playback is in the background means the window was
-            // brought back, so normal playback is restored.
-            if (WindowState != WindowState.Minimized && model.Playback?.IsInBackground == true)
+            // brought back (a window hidden by closing stays hidden until shown), so normal
+            // playback is restored.
+            if (IsVisible && WindowState != WindowState.Minimized && model.Playback?.BackgroundAudio == true)
             {
                 RestoreWindow();
             }
@@ -202,7 +212,7 @@ public partial class MainWindow : Window
                 foreach (var action in clickGate.Clicks(pressClicks))
                 {
                     if (action == ClickAction.TogglePlayback)
-                        model.PlayPause();
+                        TogglePause();
                     else if (action == ClickAction.ToggleFullscreen)
                         SetFullscreen(!fullscreen);
                     else
@@ -223,17 +233,17 @@ public partial class MainWindow : Window
         };
         foreach (var menu in new[] { TracksButton.Flyout, SettingsButton.Flyout }.OfType<MenuFlyout>())
         {
-            menu.Opening += (_, _) => { openMenus += 1; chrome.Noted(); UpdateChrome(); };
+            menu.Opening += (_, _) => { openMenus += 1; Fill(menu.Items, menu == TracksButton.Flyout ? TrackItems() : PlayerItems(false)); chrome.Noted(); UpdateChrome(); };
             menu.Opened += (_, _) => UpdateChrome();
             // Clamped at zero so an unmatched Closed cannot make the open-menu count negative,
             // which would keep the chrome state wrong.
-            menu.Closed += (_, _) => { openMenus = Math.Max(0, openMenus - 1); chrome.Noted(); UpdateChrome(); };
+            menu.Closed += (_, _) => { MenuClosed(); chrome.Noted(); UpdateChrome(); };
         }
         // The video context menu only applies to an existing player, so it is cancelled when
         // nothing is loaded.
-        VideoMenu.Opening += (_, args) => { ShowPlayer(); if (model.Playback?.Player is null) args.Cancel = true; };
+        VideoMenu.Opening += (_, args) => { ShowPlayer(); if (model.Playback?.Player is null) args.Cancel = true; else Fill(VideoMenu.Items, PlayerItems(true)); };
         VideoMenu.Opened += (_, _) => { openMenus += 1; UpdateChrome(); };
-        VideoMenu.Closed += (_, _) => { openMenus = Math.Max(0, openMenus - 1); UpdateChrome(); };
+        VideoMenu.Closed += (_, _) => { MenuClosed(); UpdateChrome(); };
         Video.SizeChanged += (_, _) => UpdateView();
         AddHandler(KeyDownEvent, WindowKeyDown, RoutingStrategies.Tunnel);
         Closing += WindowClosing;
@@ -304,6 +314,7 @@ public partial class MainWindow : Window
         if (observed is not null)
             observed.PropertyChanged -= PlaybackChanged;
         observed = playback;
+        Video.MediaPlayer = playback?.Player;
         if (playback is null)
             return;
         // The new service starts at the volume currently shown on the slider.
@@ -349,17 +360,17 @@ public partial class MainWindow : Window
     private void LoginClick(object s, RoutedEventArgs e) => Guard(() => model.Login(false));
     private void OfflineClick(object s, RoutedEventArgs e) => Guard(() => model.Login(true));
     private void LiveClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Live, "catalog"));
-    private void HomeClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Vod, "home"));
+    private void HomeClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Movies, "home"));
     private void ShuffleClick(object s, RoutedEventArgs e) => model.Reshuffle();
     private void RelatedClick(object s, RoutedEventArgs e)
     {
         if (s is Button { Tag: Entry entry })
             Guard(() => model.OpenRelated(entry));
     }
-    private void MoviesClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Vod, "catalog"));
+    private void MoviesClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Movies, "catalog"));
     private void SeriesClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Series, "catalog"));
-    private void FavoritesClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Vod, "favorites"));
-    private void HistoryClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Vod, "history"));
+    private void FavoritesClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Movies, "favorites"));
+    private void HistoryClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Movies, "history"));
     private void RefreshClick(object s, RoutedEventArgs e) => Guard(model.Refresh);
     private void LogoutClick(object s, RoutedEventArgs e)
     {
@@ -459,7 +470,7 @@ public partial class MainWindow : Window
             new WatchListsWindow(model, entry).Show(this);
     }
 
-    private void SearchClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Vod, "search"));
+    private void SearchClick(object s, RoutedEventArgs e) => Guard(() => model.Navigate(Section.Movies, "search"));
 
     private void SavedAccountSelection(object s, SelectionChangedEventArgs e)
     {

@@ -28,6 +28,7 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
     private double viewWidth, viewHeight;
     private (uint Width, uint Height, uint SarNumerator, uint SarDenominator)? sourceSize;
     private int trackRetries;
+    private bool dragging;
     public MediaPlayer Player { get; }
     public Entry? Entry { get; private set; }
     public long Position { get; private set; }
@@ -82,10 +83,10 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
     }
     internal object DiagnosticStats() => new
     {
-        VideoDecoded = media?.Statistics.DecodedVideo ?? 0,
-        AudioDecoded = media?.Statistics.DecodedAudio ?? 0,
-        Displayed = media?.Statistics.DisplayedPictures ?? 0,
-        NativeHandle = OperatingSystem.IsWindows() ? Player.Hwnd != 0 : OperatingSystem.IsMacOS() ? Player.NsObject != 0 : Player.XWindow != 0
+        videoDecoded = media?.Statistics.DecodedVideo ?? 0,
+        audioDecoded = media?.Statistics.DecodedAudio ?? 0,
+        displayedPictures = media?.Statistics.DisplayedPictures ?? 0,
+        nativeWindowAttached = OperatingSystem.IsWindows() ? Player.Hwnd != 0 : OperatingSystem.IsMacOS() ? Player.NsObject != 0 : Player.XWindow != 0
     };
     public IReadOnlyList<TrackChoice> AudioTracks { get; private set; } = Array.Empty<TrackChoice>();
     public IReadOnlyList<TrackChoice> SubtitleTracks { get; private set; } = Array.Empty<TrackChoice>();
@@ -223,6 +224,12 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
     /// to 0.
     /// </summary>
     public void Seek(long milliseconds) { if (Player.IsSeekable) Player.Time = Math.Clamp(milliseconds, 0, Math.Max(0, Player.Length)); }
+    /// <summary>
+    /// While the seek bar is dragged, Position is not moved under the pointer, and a resume jump
+    /// still waiting is dropped so it cannot override the user's own seek.
+    /// </summary>
+    public void EnterDragging() { dragging = true; pendingResume = 0; }
+    public void ExitDragging() => dragging = false;
     public void SetVolume(double volume) => Player.Volume = (int)Math.Clamp(volume, 0, 100);
     public void Audio(TrackChoice? choice) { if (choice != null) Player.SetAudioTrack(choice.Id); }
     /// <summary>
@@ -346,7 +353,7 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
         var canSeek = Entry?.Section is not Section.Live && Player.IsSeekable;
         // Each property raises its event only when its value changes, so bindings are not
         // refreshed every 500 ms for nothing.
-        if (time != Position) { Position = time; Changed(nameof(Position)); }
+        if (!dragging && time != Position) { Position = time; Changed(nameof(Position)); }
         if (length != Duration) { Duration = length; Changed(nameof(Duration)); }
         var label = TimeLabel;
         // The three label properties are raised only when the formatted text changes, about once a

@@ -119,7 +119,7 @@ public sealed class SettingsWindow : Window {
     var count = await reader.ReadBlockAsync(buffer, default);
     // The limit is counted in chars, not bytes, so a file of 65,536 multi-byte characters passes
     // even though it is larger on disk.
-    if (count > 65_536) throw new SourceException("Kopia przekracza limit 64 KB.", SourceError.Invalid);
+    if (count > 65_536) throw new SourceException("Kopia przekracza limit 64 KB.", SourceError.Other);
     model.Preferences.Import(new string(buffer, 0, count));
     notice.Text = "Przywrócono ustawienia.";
   }

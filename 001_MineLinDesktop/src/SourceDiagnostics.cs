@@ -37,7 +37,7 @@ internal static class SourceDiagnostics
             await frog.Authenticate(account, timeout.Token);
             report["authenticated"] = true;
             var live = await frog.Catalog(account, Section.Live, timeout.Token);
-            var vod = await frog.Catalog(account, Section.Vod, timeout.Token);
+            var vod = await frog.Catalog(account, Section.Movies, timeout.Token);
             var series = await frog.Catalog(account, Section.Series, timeout.Token);
             report["catalogs"] = new { live = live.Count, vod = vod.Count, series = series.Count };
             // Indexing the first item throws on an empty catalogue; the catch then records the

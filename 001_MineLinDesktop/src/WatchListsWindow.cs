@@ -28,7 +28,7 @@ public sealed class WatchListsWindow : Window
         this.entry = entry is null ? null : model.ListTarget(entry);
         // A TV entry always forces channel lists, whatever the caller passed, because the entry's
         // section decides which kind of list it can join.
-        this.channels = entry?.Section == Section.TV || channels;
+        this.channels = entry?.Section == Section.Live || channels;
         Title = entry is null ? "Twoje listy · MineLin" : "Zapisz na liście · MineLin";
         Width = 590; Height = 620; MinWidth = 420; MinHeight = 360;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -109,7 +109,7 @@ public sealed class WatchListsWindow : Window
 
         body.Children.Add(new Separator());
         // Created fresh on each rebuild, so the typed name clears after every refresh.
-        var name = new TextBox { PlaceholderText = "Nazwa nowej listy", MaxLength = 60 };
+        var name = new TextBox { Watermark = "Nazwa nowej listy", MaxLength = 60 };
         body.Children.Add(name);
         var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Add("Utwórz listę", async () =>

@@ -41,7 +41,7 @@ internal static class WindowDiagnostics
             model.ChooseVersion = options => Task.FromResult(options[0]);
 
             var process = Process.GetCurrentProcess();
-            await model.Login(save: false);
+            await model.Login();
             if (!model.LoggedIn) throw new InvalidOperationException("Login failed");
             await model.Navigate(Section.Live, "catalog");
             // The delay lets the catalog view settle before the idle working set is read. Refresh
@@ -51,7 +51,7 @@ internal static class WindowDiagnostics
             options["idleWorkingSetMB"] = process.WorkingSet64 / (1024 * 1024);
 
             var entry = model.Items.First();
-            await model.Play(entry, resume: false, fromStart: false);
+            await model.Play(entry, fromStart: false);
 
             // Wait for actual video decoding, not merely a Playing state.
             // LibVLC reports Playing before its first decoded frame exists.

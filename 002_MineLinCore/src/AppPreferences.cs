@@ -35,6 +35,12 @@ public sealed class AppPreferences {
     public static readonly IReadOnlySet<string> RetiredKeys = new HashSet<string>
         { "aspect", "deinterlace", "decoding", "quality", "mobileQuality" };
 
+    /// <summary>
+    /// Seconds the player controls stay visible; the key has no definition, so it is not shown in
+    /// the settings and falls back to 3.
+    /// </summary>
+    public int ControlsSeconds => Number("controlsSeconds", 3);
+
     private object? Default(string key) =>
         Definitions.FirstOrDefault(d => d.Key == key)?.Default;
 
@@ -181,4 +187,14 @@ public sealed class AppPreferences {
     /// </summary>
     internal static IReadOnlyList<PreferenceChoice> Options(params string[] rows) =>
         rows.Select(r => r.Split('|', 2)).Select(r => new PreferenceChoice(r[0], r[1])).ToArray();
+}
+
+public sealed record PreferenceDefinition(string Category, string Key, string Label, object? Default,
+    IReadOnlyList<PreferenceChoice>? Choices = null, string Description = "");
+
+public sealed record PreferenceChoice(string Value, string Label) {
+    /// <summary>
+    /// Choices display by label in the settings combo boxes.
+    /// </summary>
+    public override string ToString() => Label;
 }

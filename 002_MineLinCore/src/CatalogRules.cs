@@ -114,7 +114,7 @@ public static class CatalogRules
         return mode switch
         {
             "Losowo" => rows.GroupBy(x => (x.Section, x.Category)).SelectMany(g => g.Key.Section != Section.Live
-                ? Shuffle(g, seed ^ Hash(g.Key.Section + "|" + g.Key.Category)) : g).ToArray(),
+                ? Shuffle(g, seed ^ Hash(g.Key.Section + "|" + g.Key.Category)) : (IEnumerable<Entry>)g).ToArray(),
             "Ostatnio dodane" => rows.OrderByDescending(x => x.Added).ToArray(),
             "Najnowszy rok" => rows.OrderByDescending(x => int.TryParse(x.Year.Length >= 4 ? x.Year[..4] : x.Year, out var year) ? year : 0).ToArray(),
             "Tytuł A–Z" => rows.OrderBy(x => x.Title, StringComparer.Create(CultureInfo.GetCultureInfo("pl-PL"), false)).ToArray(),

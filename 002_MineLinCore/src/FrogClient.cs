@@ -8,7 +8,7 @@ namespace MineLin.Core;
 /// <summary>Client for the Frog Xtream player API.</summary>
 public sealed class FrogClient : IDisposable
 {
-    public static readonly Uri Production = new("https://media-source.example/");
+    public static readonly Uri Production = new(Environment.GetEnvironmentVariable("MINELIN_SOURCE") is { Length: > 0 } source ? source : "https://media-source.example/");
     private readonly HttpClient http;
     private readonly Uri server;
     private readonly bool ownsHttp;
@@ -347,4 +347,32 @@ public sealed class FrogClient : IDisposable
         && a.Url == b.Url && a.Poster == b.Poster && a.Plot == b.Plot && a.Year == b.Year && a.Quality == b.Quality
         && a.Rating == b.Rating && a.DurationMs == b.DurationMs && a.Added == b.Added && a.SubtitlesOnly == b.SubtitlesOnly
         && (a.AudioLanguages ?? []).SequenceEqual(b.AudioLanguages ?? []) && (a.SubtitleLanguages ?? []).SequenceEqual(b.SubtitleLanguages ?? []) && (a.Tags ?? []).SequenceEqual(b.Tags ?? []);
+}
+
+/// <summary>
+/// Tolerant readers for provider JSON: numbers may come as strings and the other way round, and a
+/// missing key, an empty value or a non-object gives the fallback.
+/// </summary>
+public static class JsonValues
+{
+    public static JsonElement Object(JsonElement element, string key) =>
+        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(key, out var value) ? value : default;
+
+    public static string Text(JsonElement element, string key, string fallback = "")
+    {
+        var value = Object(element, key);
+        if (value.ValueKind == JsonValueKind.Number) return value.GetRawText();
+        return value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString()) ? value.GetString()! : fallback;
+    }
+
+    public static long Number(JsonElement element, string key, long fallback = 0)
+    {
+        var value = Object(element, key);
+        var text = value.ValueKind switch { JsonValueKind.Number => value.GetRawText(), JsonValueKind.String => value.GetString()!.Trim(), _ => "" };
+        if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)) return number;
+        // "12.0" or 1.5e3 are cut to whole numbers; values beyond the long range fall back.
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var real) && Math.Abs(real) < 9e18 ? (long)real : fallback;
+    }
+
+    public static string First(params string[] values) => values.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";
 }

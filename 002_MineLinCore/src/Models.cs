@@ -174,6 +174,49 @@ public sealed record Entry(
     public override string ToString() => Title;
 }
 
+/// <summary>
+/// A saved sign-in; the password stays in the secret store.
+/// </summary>
+public sealed record SavedAccount(string Id, string Username, string Name)
+{
+    public override string ToString() => Name;
+}
+
+/// <summary>
+/// Connections in use and allowed; null where the server did not say.
+/// </summary>
+public sealed record AccountUsage(int? Active, int? Max)
+{
+    public string Label => (Active, Max) switch
+    {
+        (int active, int max) => $"Aktywne połączenia: {active} z {max}.",
+        (int active, null) => $"Aktywne połączenia: {active}.",
+        (null, int max) => $"Dozwolone połączenia: {max}.",
+        _ => "Serwer nie podał stanu połączeń."
+    };
+}
+
+/// <summary>
+/// Where a film or episode was left; ParentId names the series of an episode.
+/// </summary>
+public sealed record ResumeItem(string Key, string Title, Section Section, long Position, long Duration, DateTimeOffset Updated, string ParentId = "");
+
+/// <summary>
+/// The search key: lower case without diacritics, so "Kryminał" and "kryminal" match.
+/// </summary>
+public static class SearchText
+{
+    public static string Fold(string text)
+    {
+        var builder = new StringBuilder(text.Length);
+        // "ł" has no decomposed form, so it is mapped by hand.
+        foreach (var c in text.ToLowerInvariant().Normalize(NormalizationForm.FormD))
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                builder.Append(c == 'ł' ? 'l' : c);
+        return builder.ToString().Normalize(NormalizationForm.FormC);
+    }
+}
+
 public sealed record Episode(int Season, int Number, Entry Entry);
 
 public sealed record SeriesDetails(Entry Entry, IReadOnlyList<Episode> Episodes);

@@ -11,6 +11,14 @@ public enum SourceError
 }
 
 /// <summary>
+/// A failure with a message fit to show the user, and the reason behind it.
+/// </summary>
+public sealed class SourceException(string message, SourceError reason = SourceError.Other) : Exception(message)
+{
+    public SourceError Reason { get; } = reason;
+}
+
+/// <summary>
 /// Catalogue section.
 /// </summary>
 public enum Section

@@ -24,3 +24,13 @@ public static class ProgrammeSearch
             .OrderBy(x => x.Programme.Start).Take(100).ToArray();
     }
 }
+
+public sealed record Programme(string Title, string Description, DateTimeOffset Start, DateTimeOffset End)
+{
+    /// <summary>
+    /// Local clock times shown in lists, e.g. "20:00–21:30".
+    /// </summary>
+    public string Time => $"{Start.ToLocalTime():HH:mm}–{End.ToLocalTime():HH:mm}";
+}
+
+public sealed record ProgrammeMatch(Entry Channel, Programme Programme);

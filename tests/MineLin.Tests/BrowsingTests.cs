@@ -1,0 +1,256 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using FrogServer;
+using Microsoft.AspNetCore.Builder;
+using MineLin.Core;
+using MineLin.Desktop;
+using Xunit;
+
+namespace MineLin.Tests;
+
+/// <summary>Browsing jobs through MainModel and the windows, signed in to the stand-in (stubs/FrogServer) on a free port.</summary>
+public sealed class BrowsingTests
+{
+    sealed class Session : IAsyncDisposable
+    {
+        public readonly string Folder = Directory.CreateTempSubdirectory("minelin-browsing-").FullName;
+        public WebApplication Server = null!;
+        public MainModel Model = null!;
+        public Entry Find(Section section, string title) => section == Section.Live
+            ? Model.Channels.First(x => x.Title == title) : Model.Items.Concat(Model.HomeShelves.SelectMany(s => s.Entries)).First(x => x.Title == title);
+        public async ValueTask DisposeAsync()
+        {
+            await Model.Shutdown(); Model.Dispose(); await Server.DisposeAsync();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+
+    static async Task<Session> SignIn(Action<AppPreferences>? before = null)
+    {
+        var session = new Session();
+        session.Server = await StandIn.Start(Path.Combine(AppContext.BaseDirectory, "data.json"), 0, Path.Combine(session.Folder, "state.json"));
+        session.Model = new MainModel(new FrogClient(server: new Uri(session.Server.Urls.First() + "/")), session.Folder, new MemorySecrets())
+            { Username = "demo", Password = "haslo-demo-12345", RememberAccount = false };
+        before?.Invoke(session.Model.Preferences);
+        await session.Model.Login();
+        Assert.True(session.Model.LoggedIn, session.Model.Error);
+        return session;
+    }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        Assert.True(done());
+    }
+
+    [AvaloniaFact]
+    public async Task HomeGreetsANewUserWithAHeroAndShelves()
+    {
+        await using var s = await SignIn();
+        var model = s.Model;
+        Assert.True(model.ShowHome);
+        Assert.Equal(["Twoje seriale", "Propozycje dla Ciebie"], model.HomeShelves.Select(x => x.Label));
+        // The hero falls back to the first shelf title as soon as the shelves are built.
+        var raised = new List<string?>();
+        model.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        await model.Navigate(Section.Movies, "home");
+        Assert.Contains(nameof(MainModel.HeroTitle), raised);
+        Assert.Equal((true, "Miasto nocą"), (model.ShowHomeHero, model.HeroTitle));
+    }
+
+    [AvaloniaFact]
+    public async Task CataloguesFilterSortAndShowEachVariantOnce()
+    {
+        await using var s = await SignIn();
+        var model = s.Model;
+        await model.Navigate(Section.Live);
+        Assert.Equal(["Info 24", "Sport Plus HD", "Sport Extra", "Bajka TV", "Kanał Lokalny"], model.Items.Select(x => x.Title));
+        Assert.Equal((true, false), (model.ShowLiveList, model.Sorts.Contains("Losowo")));
+        model.SelectedSort = "Tytuł A–Z";
+        model.SelectedGroup = "Sport";
+        Assert.Equal(["Sport Extra", "Sport Plus HD"], model.Items.Select(x => x.Title));
+        model.SelectedGroup = "Wszystkie";
+        model.Query = "KANAL";
+        await Until(() => model.Items.Count == 1);
+        Assert.Equal("az", model.Preferences.String("sort-LIVE"));
+        model.Preferences.Put("channel-layout", "tiles");
+        Assert.Equal((true, false), (model.IsCards, model.ShowLiveList));
+
+        await model.Navigate(Section.Movies);
+        Assert.Equal(("Losowo", true, 5), (model.SelectedSort, model.CanReshuffle, model.Items.Count));
+        var order = model.Items.Select(x => x.Key).ToArray();
+        model.Reshuffle();
+        Assert.Equal(order.Order(), model.Items.Select(x => x.Key).Order());
+        Assert.Equal(1, model.Items.Count(x => x.Title == "Wielka ucieczka"));
+        Assert.Equal((false, "5 pozycji"), (model.HasMore, model.Summary));
+    }
+
+    [AvaloniaFact]
+    public async Task FilmDetailsVersionsFavouriteAndRelatedWithBack()
+    {
+        await using var s = await SignIn();
+        var model = s.Model;
+        await model.Navigate(Section.Movies);
+        await model.Open(s.Find(Section.Movies, "Ostatni rejs: Część 1"));
+        Assert.Equal(("Załoga starego statku wyrusza w swój ostatni rejs.", false), (model.DetailPlot, model.HasVersions));
+        Assert.Equal("Ostatni rejs: Część 2", Assert.Single(model.RelatedParts).Title);
+        Assert.Contains("/movie/demo/", model.DetailExternalUrl);
+        model.ToggleFavorite();
+        Assert.StartsWith("♥", model.FavoriteLabel);
+        await model.OpenRelated(model.RelatedParts[0]);
+        Assert.Equal("Ostatni rejs: Część 2", model.DetailTitle);
+        model.Back();
+        await Until(() => model.DetailTitle == "Ostatni rejs: Część 1" && !model.Busy);
+        model.Back();
+        Assert.True(model.ShowCatalog);
+
+        await model.Open(s.Find(Section.Movies, "Wielka ucieczka"));
+        Assert.True(model.HasVersions);
+        model.ChooseVersion = options => Task.FromResult<Entry?>(options.First(x => x.RawTitle.Contains("NAPISY")));
+        await model.ChangeDetailVersion();
+        Assert.Contains("Napisy PL", model.DetailEdition);
+        await model.Navigate(Section.Movies, "favorites");
+        Assert.Equal("Ostatni rejs: Część 1", Assert.Single(model.Items).Title);
+    }
+
+    [AvaloniaFact]
+    public async Task SeriesDetailsListSeasonsAndEpisodes()
+    {
+        await using var s = await SignIn();
+        var model = s.Model;
+        await model.Open(s.Find(Section.Series, "Miasto nocą"));
+        Assert.True(model.IsSeriesDetail && model.HasEpisodes && model.CanPlayDetail);
+        Assert.Equal(([1, 2], 3), (model.Seasons.ToArray(), model.Episodes.Count));
+        // With nothing watched the series starts at its first episode.
+        Assert.EndsWith("S1:E1", model.DetailPlayLabel);
+        model.SelectedSeason = 2;
+        Assert.Equal([2, 2], model.Episodes.Select(x => x.Season));
+    }
+
+    [AvaloniaFact]
+    public async Task ListsAreCreatedRenamedSelectedAndDeleted()
+    {
+        await using var s = await SignIn();
+        var model = s.Model;
+        await model.Navigate(Section.Movies);
+        var film = s.Find(Section.Movies, "Noc w Krakowie");
+        var list = model.CreateWatchList("Na weekend", false, film);
+        model.RenameWatchList(list, " Sobota ");
+        await model.SelectWatchList(list, false);
+        Assert.Equal(("Sobota", "Noc w Krakowie"), (model.Title, Assert.Single(model.Items).Title));
+        model.ChangeListMembership(list, film);
+        Assert.Empty(model.Items);
+        model.DeleteWatchList(list);
+        Assert.Equal(("Moja lista", 0), (model.Title, model.WatchLists.Count));
+        Assert.Throws<SourceException>(() => model.CreateWatchList(" ", false));
+    }
+
+    [AvaloniaFact]
+    public async Task ChannelListsRestrictTheLineupAndTheOrderWindowMovesChannels()
+    {
+        await using var s = await SignIn();
+        var model = s.Model;
+        await model.Navigate(Section.Live);
+        var list = model.CreateWatchList("Sport", true, s.Find(Section.Live, "Sport Extra"));
+        await model.SelectWatchList(list, true);
+        Assert.Equal(("Sport", "Sport Extra", 1), (model.ActiveChannelListLabel, Assert.Single(model.Items).Title, model.Channels[0].Number));
+        await model.SelectWatchList(null, true);
+        Assert.Equal(5, model.Channels.Count);
+
+        // The order window moves a channel; the channels' sort turns to the provider's order, the films' keeps its own.
+        model.SelectedSort = "Tytuł A–Z";
+        await model.Navigate(Section.Movies);
+        var window = new ChannelManagerWindow(model);
+        window.Show();
+        var channels = window.GetVisualDescendants().OfType<ListBox>().First();
+        channels.SelectedItem = model.Channels.First(x => x.Title == "Bajka TV");
+        window.GetVisualDescendants().OfType<Button>().First(x => x.Content as string == "Wyżej").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(("Bajka TV", 3), (model.Channels[2].Title, model.Channels[2].Number));
+        Assert.Equal(("default", "Losowo"), (model.Preferences.String("sort-LIVE"), model.SelectedSort));
+        model.ResetChannelOrder();
+        Assert.Equal("Info 24", model.Channels[0].Title);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task GlobalSearchFindsTitlesAndTheGuidesProgrammes()
+    {
+        await using var s = await SignIn();
+        var model = s.Model;
+        await model.Navigate(Section.Movies, "search");
+        model.Query = "siatkowka";
+        await Until(() => model.HasProgrammeMatches && !model.GuideBusy);
+        Assert.Equal("Sport Extra", model.ProgrammeMatches[0].Channel.Title);
+        Assert.StartsWith("Sprawdzono 5 kanałów", model.GuideProgress);
+        model.Query = "miasto";
+        await Until(() => model.Items.Count == 1);
+        Assert.Equal(("Miasto nocą", false), (model.Items[0].Title, model.HasProgrammeMatches));
+    }
+
+    [AvaloniaFact]
+    public async Task GuideWindowShowsAChannelsDayAndSearchesProgrammes()
+    {
+        await using var s = await SignIn();
+        var window = new GuideWindow(s.Model);
+        window.Show();
+        await Until(() => !s.Model.GuideBusy && s.Model.GuideProgress.StartsWith("Sprawdzono"));
+        var lists = window.GetVisualDescendants().OfType<ListBox>().ToArray();
+        lists[0].SelectedItem = s.Model.Channels.First(x => x.Title == "Info 24");
+        await Until(() => lists[1].ItemCount > 0);
+        Assert.IsAssignableFrom<IEnumerable<Programme>>(lists[1].ItemsSource);
+        window.GetVisualDescendants().OfType<TextBox>().First().Text = "pogoda";
+        await Until(() => lists[1].ItemsSource is BatchCollection<ProgrammeMatch> { Count: > 0 });
+        window.Close();
+        Assert.False(s.Model.GuideBusy);
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsWindowAppliesEachChoiceToTheView()
+    {
+        await using var s = await SignIn();
+        var main = new MainWindow(s.Model);
+        main.Show();
+        var settings = new SettingsWindow(s.Model);
+        settings.Show();
+        var theme = settings.GetVisualDescendants().OfType<ComboBox>().First();
+        theme.SelectedItem = theme.Items.OfType<PreferenceChoice>().First(x => x.Value == "light");
+        Assert.Equal("light", s.Model.Preferences.String("theme"));
+        Assert.Equal(Avalonia.Styling.ThemeVariant.Light, Avalonia.Application.Current!.ActualThemeVariant);
+        s.Model.Preferences.Put("font", "1.3");
+        Assert.Equal(14 * 1.3, main.FontSize, 3);
+        s.Model.CatalogWidth(1000);
+        s.Model.Preferences.Put("tv-movie-columns", "5");
+        Assert.Equal(184, s.Model.CardWidth);
+        s.Model.Preferences.Put("theme", "dark");
+        settings.Close(); main.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task StartPageAndSortsComeFromTheSettings()
+    {
+        await using var s = await SignIn(p => { p.Put("start", "series"); p.Put("sort-SERIES", "za"); });
+        Assert.Equal(("Seriale", "Tytuł Z–A"), (s.Model.Title, s.Model.SelectedSort));
+        Assert.Equal(["Rodzina Nowaków", "Miasto nocą"], s.Model.Items.Select(x => x.Title));
+    }
+
+    [AvaloniaFact]
+    public async Task PostersComeFromTheSourceAreCachedOnDiskAndLeaveAPlaceholderWhereNoneIs()
+    {
+        await using var s = await SignIn();
+        var cache = Path.Combine(s.Folder, "posters");
+        Poster.ConfigureCache(cache);
+        Poster found = new() { Url = s.Find(Section.Series, "Miasto nocą").Poster, Width = 60, Height = 90 },
+            missing = new() { Url = s.Server.Urls.First() + "/posters/brak.png", Width = 60, Height = 90 };
+        var window = new Window { Content = new StackPanel { Children = { found, missing } } };
+        window.Show();
+        await Until(() => found.Children.OfType<Image>().Last().Source is not null);
+        await Until(() => Directory.GetFiles(cache, "*.png").Length == 1);
+        Assert.Null(missing.Children.OfType<Image>().Last().Source);
+        Assert.NotNull(missing.Children.OfType<Image>().First().Source);
+        Poster.ClearCache();
+        Assert.Empty(Directory.GetFiles(cache, "*.png"));
+        window.Close();
+    }
+}
