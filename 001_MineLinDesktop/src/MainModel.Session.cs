@@ -41,6 +41,8 @@ public sealed partial class MainModel
             {
                 TransferAllowed = async () => !Preferences.Bool("wifiOnly") || await network.Cost() == NetworkCost.Unmetered
             };
+            // Transfers report from the thread pool; the downloads window follows the model's Downloads.
+            Downloads.Changed += () => Avalonia.Threading.Dispatcher.UIThread.Post(() => Changed(nameof(Downloads)));
             // Each section's first load of an online session skips the cache, so the cache is
             // brought up to date once per sign-in and then serves offline work.
             if (!offline) foreach (var section in Enum.GetValues<Section>()) forceRefresh.Add(section);

@@ -936,7 +936,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
                     if (account != current) return;
                     catalogs[Section.Live] = refreshed;
                     Changed(nameof(Channels));
-                    if (refreshed.FirstOrDefault(x => x.Key == playing.Key) is { } fresh) target = fresh;
+                    if (refreshed.FirstOrDefault(x => x.Key == playing.Key) is { } fresh) target = fresh with { Number = playing.Number };
                     else
                     {
                         Error = "Tego kanału nie ma już w źródle. Wybierz inny kanał.";

@@ -233,6 +233,9 @@ public partial class MainWindow : Window
         };
         foreach (var menu in new[] { TracksButton.Flyout, SettingsButton.Flyout }.OfType<MenuFlyout>())
         {
+            // Creates the flyout's item list before its presenter is built on the first opening; a
+            // list made later by Fill would not reach that presenter and the menu would open empty.
+            menu.Items.Clear();
             menu.Opening += (_, _) => { openMenus += 1; Fill(menu.Items, menu == TracksButton.Flyout ? TrackItems() : PlayerItems(false)); chrome.Noted(); UpdateChrome(); };
             menu.Opened += (_, _) => UpdateChrome();
             // Clamped at zero so an unmatched Closed cannot make the open-menu count negative,

@@ -122,7 +122,8 @@ public sealed class BrowsingTests
         var model = s.Model;
         await model.Open(s.Find(Section.Series, "Miasto nocą"));
         Assert.True(model.IsSeriesDetail && model.HasEpisodes && model.CanPlayDetail);
-        Assert.Equal(([1, 2], 3), (model.Seasons.ToArray(), model.Episodes.Count));
+        Assert.Equal([1, 2], model.Seasons);
+        Assert.Equal(3, model.Episodes.Count);
         // With nothing watched the series starts at its first episode.
         Assert.EndsWith("S1:E1", model.DetailPlayLabel);
         model.SelectedSeason = 2;
@@ -235,22 +236,27 @@ public sealed class BrowsingTests
         Assert.Equal(["Rodzina Nowaków", "Miasto nocą"], s.Model.Items.Select(x => x.Title));
     }
 
-    [AvaloniaFact]
-    public async Task PostersComeFromTheSourceAreCachedOnDiskAndLeaveAPlaceholderWhereNoneIs()
+    /// <summary>The poster cache folder is one for the process (each MainModel sets it), so this test runs alone.</summary>
+    [CollectionDefinition(nameof(Posters), DisableParallelization = true), Collection(nameof(Posters))]
+    public sealed class Posters
     {
-        await using var s = await SignIn();
-        var cache = Path.Combine(s.Folder, "posters");
-        Poster.ConfigureCache(cache);
-        Poster found = new() { Url = s.Find(Section.Series, "Miasto nocą").Poster, Width = 60, Height = 90 },
-            missing = new() { Url = s.Server.Urls.First() + "/posters/brak.png", Width = 60, Height = 90 };
-        var window = new Window { Content = new StackPanel { Children = { found, missing } } };
-        window.Show();
-        await Until(() => found.Children.OfType<Image>().Last().Source is not null);
-        await Until(() => Directory.GetFiles(cache, "*.png").Length == 1);
-        Assert.Null(missing.Children.OfType<Image>().Last().Source);
-        Assert.NotNull(missing.Children.OfType<Image>().First().Source);
-        Poster.ClearCache();
-        Assert.Empty(Directory.GetFiles(cache, "*.png"));
-        window.Close();
+        [AvaloniaFact]
+        public async Task PostersComeFromTheSourceAreCachedOnDiskAndLeaveAPlaceholderWhereNoneIs()
+        {
+            await using var s = await SignIn();
+            var cache = Path.Combine(s.Folder, "posters");
+            Poster.ConfigureCache(cache);
+            Poster found = new() { Url = s.Find(Section.Series, "Miasto nocą").Poster, Width = 60, Height = 90 },
+                missing = new() { Url = s.Server.Urls.First() + "/posters/brak.png", Width = 60, Height = 90 };
+            var window = new Window { Content = new StackPanel { Children = { found, missing } } };
+            window.Show();
+            await Until(() => found.Children.OfType<Image>().Last().Source is not null);
+            await Until(() => Directory.GetFiles(cache, "*.png").Length == 1);
+            Assert.Null(missing.Children.OfType<Image>().Last().Source);
+            Assert.NotNull(missing.Children.OfType<Image>().First().Source);
+            Poster.ClearCache();
+            Assert.Empty(Directory.GetFiles(cache, "*.png"));
+            window.Close();
+        }
     }
 }
