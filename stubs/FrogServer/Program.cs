@@ -12,7 +12,7 @@ namespace FrogServer;
 public static class StandIn
 {
     /// <summary>Length of the film/episode clip in media/film.mp4 and of one loop of media/live.ts.</summary>
-    const int FilmSeconds = 8, LiveSeconds = 6;
+    const int FilmSeconds = 8, LiveSeconds = 60;
 
     public static async Task Main(string[] args)
     {

@@ -11,26 +11,17 @@ public sealed class CacheTests : IDisposable
 
     public void Dispose() => Directory.Delete(directory, true);
 
-    sealed class Secrets(bool available = true) : ISecretStore
-    {
-        public readonly Dictionary<string, string> Values = [];
-        public bool Available => available;
-        public Task<string?> Read(string key) => Task.FromResult(Values.GetValueOrDefault(key));
-        public Task Write(string key, string value) { Values[key] = value; return Task.CompletedTask; }
-        public Task Delete(string key) { Values.Remove(key); return Task.CompletedTask; }
-    }
-
     [Fact]
     public async Task RoundTripUnderTheAccountsKey()
     {
-        var secrets = new Secrets();
+        var secrets = new MemorySecrets();
         (await EncryptedCache.Open(directory, Account, secrets))!.Write("catalog", "Movies", Catalog);
         var cache = (await EncryptedCache.Open(directory, Account, secrets))!;
         Assert.Equal(Catalog, cache.Read<Entry[]>("catalog", "Movies"));
         Assert.Null(cache.Read<Entry[]>("catalog", "Series"));
         Assert.DoesNotContain("Film", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Directory.GetFiles(directory).Single())));
         // Another key cannot open it.
-        Assert.Null((await EncryptedCache.Open(directory, Account, new Secrets()))!.Read<Entry[]>("catalog", "Movies"));
+        Assert.Null((await EncryptedCache.Open(directory, Account, new MemorySecrets()))!.Read<Entry[]>("catalog", "Movies"));
         cache.Invalidate("catalog", "Movies");
         Assert.Null(cache.Read<Entry[]>("catalog", "Movies"));
     }
@@ -42,7 +33,7 @@ public sealed class CacheTests : IDisposable
     [InlineData(40)]
     public async Task ATamperedFileIsAMiss(int at)
     {
-        var cache = (await EncryptedCache.Open(directory, Account, new Secrets()))!;
+        var cache = (await EncryptedCache.Open(directory, Account, new MemorySecrets()))!;
         cache.Write("catalog", "Movies", Catalog);
         var file = Directory.GetFiles(directory).Single();
         var bytes = File.ReadAllBytes(file);
@@ -54,9 +45,9 @@ public sealed class CacheTests : IDisposable
     [Fact]
     public async Task NoUsableKeyMeansNoCache()
     {
-        Assert.Null(await EncryptedCache.Open(directory, Account, new Secrets(available: false)));
-        Assert.Null(await EncryptedCache.Open(directory, Account, new Secrets(), create: false));
-        var shortKey = new Secrets();
+        Assert.Null(await EncryptedCache.Open(directory, Account, new MemorySecrets(available: false)));
+        Assert.Null(await EncryptedCache.Open(directory, Account, new MemorySecrets(), create: false));
+        var shortKey = new MemorySecrets();
         shortKey.Values["catalog-key-" + Account.Identity] = Convert.ToBase64String(new byte[16]);
         Assert.Null(await EncryptedCache.Open(directory, Account, shortKey));
     }

@@ -20,15 +20,6 @@ public sealed class FrogClientTests : IAsyncLifetime
 
     public async Task DisposeAsync() { client.Dispose(); await server.DisposeAsync(); }
 
-    sealed class Secrets : ISecretStore
-    {
-        readonly Dictionary<string, string> values = [];
-        public bool Available => true;
-        public Task<string?> Read(string key) => Task.FromResult(values.GetValueOrDefault(key));
-        public Task Write(string key, string value) { values[key] = value; return Task.CompletedTask; }
-        public Task Delete(string key) { values.Remove(key); return Task.CompletedTask; }
-    }
-
     [Fact]
     public async Task SignInAcceptsOnlyKnownActiveAccounts()
     {
@@ -115,7 +106,7 @@ public sealed class FrogClientTests : IAsyncLifetime
         var directory = Directory.CreateTempSubdirectory("minelin-frog-").FullName;
         try
         {
-            client.Cache = await EncryptedCache.Open(directory, Demo, new Secrets());
+            client.Cache = await EncryptedCache.Open(directory, Demo, new MemorySecrets());
             var movies = (await client.Catalog(Demo, Section.Movies)).Select(x => x.Key).ToArray();
             await server.StopAsync();
             client.OfflineOnly = true;

@@ -3,17 +3,150 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using FrogServer;
+using Microsoft.AspNetCore.Builder;
 using MineLin.Core;
 using MineLin.Desktop;
 using Xunit;
 
 namespace MineLin.Tests;
 
-/// <summary>Playback jobs: the sleep timer, and the diagnostic modes run as processes against the stand-in on a free port.</summary>
+/// <summary>Playback jobs: the main window playing from the stand-in (LibVLC needs an X display: the tests run under
+/// xvfb-run), the sleep timer, and the diagnostic modes run as processes against the stand-in on a free port.</summary>
 public sealed class PlaybackTests
 {
+    sealed class Session : IAsyncDisposable
+    {
+        public readonly string Folder = Directory.CreateTempSubdirectory("minelin-playback-").FullName;
+        public WebApplication Server = null!;
+        public MainModel Model = null!;
+        public MainWindow Window = null!;
+        public string Playing => Model.PlayingEntry?.Title ?? "";
+        // Keys are given to the main window itself: the picture that takes the focus lives in the video's overlay window.
+        public void Key(Key key, RawInputModifiers modifiers = RawInputModifiers.None) { Window.Focus(); Window.KeyPress(key, modifiers, PhysicalKey.None, null); }
+        public async Task<Entry> Find(Section section, string title)
+        {
+            await Model.Navigate(section, "catalog");
+            return section == Section.Live ? Model.Channels.First(x => x.Title == title) : Model.Items.First(x => x.Title == title);
+        }
+        public async ValueTask DisposeAsync()
+        {
+            await Model.Shutdown(); Window.Close(); Model.Dispose(); await Server.DisposeAsync();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+
+    // The window is made first, as the program does, so it observes the player the sign-in creates.
+    static async Task<Session> SignIn()
+    {
+        var session = new Session();
+        session.Server = await StandIn.Start(Path.Combine(AppContext.BaseDirectory, "data.json"), 0, Path.Combine(session.Folder, "state.json"));
+        session.Model = new MainModel(new FrogClient(server: new Uri(session.Server.Urls.First() + "/")), session.Folder, new MemorySecrets())
+            { Username = "demo", Password = "haslo-demo-12345", RememberAccount = false };
+        session.Window = new MainWindow(session.Model);
+        session.Window.Show();
+        await session.Model.Login();
+        Assert.True(session.Model.LoggedIn, session.Model.Error);
+        return session;
+    }
+
+    static async Task Until(Func<bool> done, int seconds = 10)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < end;) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
+        Assert.True(done());
+    }
+
+    [AvaloniaFact]
+    public async Task LiveChannelFollowsChannelKeysAndGoesBackToTheLastOne()
+    {
+        await using var s = await SignIn();
+        var channels = s.Model.Channels;
+        await s.Model.Play(await s.Find(Section.Live, channels[0].Title));
+        await Until(() => s.Model.Playback!.IsPlaying);
+        s.Key(Avalonia.Input.Key.PageUp);
+        await Until(() => s.Playing == channels[1].Title && s.Model.HasLastChannel);
+        s.Key(Avalonia.Input.Key.Back);
+        await Until(() => s.Playing == channels[0].Title && s.Model.Playback!.IsPlaying);
+        s.Key(Avalonia.Input.Key.PageDown);
+        await Until(() => s.Playing == channels[^1].Title);
+    }
+
+    [AvaloniaFact]
+    public async Task FilmResumesWhereItStoppedAndAFullPlayCounts()
+    {
+        await using var s = await SignIn();
+        var film = await s.Find(Section.Movies, "Noc w Krakowie");
+        await s.Model.Play(film);
+        await Until(() => s.Model.Playback!.Position >= 6000);
+        await s.Model.Stop();
+        // Played from the start, 5 s would take longer than the 3 s allowed: only the resume gets there.
+        await s.Model.Play(film);
+        await Until(() => s.Model.Playback!.Position >= 5500, 3);
+        // A play from the start to the end is one watch; the film's end returns to its card.
+        await s.Model.Play(film, fromStart: true);
+        await Until(() => s.Model.DetailWatchCount == "Obejrzano: 1 razy", 15);
+    }
+
+    [AvaloniaFact]
+    public async Task EpisodeKeysMoveThroughTheSeriesAndTheEndCardPlaysTheNext()
+    {
+        await using var s = await SignIn();
+        await s.Model.Open(await s.Find(Section.Series, "Miasto nocą"));
+        await s.Model.PlayDetail();
+        await Until(() => s.Playing.EndsWith("S01E01") && s.Model.Playback!.IsPlaying);
+        s.Key(Avalonia.Input.Key.N, RawInputModifiers.Shift);
+        await Until(() => s.Playing.EndsWith("S01E02"));
+        s.Key(Avalonia.Input.Key.P, RawInputModifiers.Shift);
+        await Until(() => s.Playing.EndsWith("S01E01") && s.Model.Playback!.IsPlaying);
+        // In the credits the end card offers the following episode; its Oglądaj plays it.
+        s.Model.Playback!.Seek(7300);
+        await Until(() => s.Model.NextEpisodeVisible);
+        Assert.EndsWith("S01E02", s.Model.NextEpisodeTitle);
+        await s.Model.PlayFollowingEpisode();
+        await Until(() => s.Playing.EndsWith("S01E02"));
+    }
+
+    [AvaloniaFact]
+    public async Task VersionMenuSwitchesThePlayingVersion()
+    {
+        await using var s = await SignIn();
+        await s.Model.Play(await s.Find(Section.Movies, "Wielka ucieczka"));
+        await Until(() => s.Model.Playback!.IsPlaying);
+        // The ⋯ menu is filled as it opens; its presenter must show what was filled.
+        var button = s.Window.FindControl<Button>("SettingsButton")!;
+        var menu = (MenuFlyout)button.Flyout!;
+        menu.ShowAt(button);
+        var group = menu.Items.OfType<MenuItem>().First(x => x.Header is string h && h.StartsWith("Wersja"));
+        Assert.IsType<MenuFlyoutPresenter>(group.Parent);
+        var before = s.Model.PlayingEntry!.Key;
+        var other = group.Items.OfType<MenuItem>().Single(x => x.IsChecked != true);
+        other.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        menu.Hide();
+        await Until(() => s.Model.PlayingEntry?.Key != before && s.Model.Playback!.IsPlaying);
+    }
+
+    [AvaloniaFact]
+    public async Task ClosingWhileWatchingFollowsTheBackgroundPlaybackSetting()
+    {
+        await using var s = await SignIn();
+        await s.Model.Play(await s.Find(Section.Live, s.Model.Channels[0].Title));
+        await Until(() => s.Model.Playback!.IsPlaying);
+        s.Model.Preferences.Put("backgroundPlayback", "pip");
+        s.Window.Close();
+        await Until(() => s.Window.Topmost && s.Window.Width == 520);
+        s.Model.Preferences.Put("backgroundPlayback", "audio");
+        s.Window.Close();
+        await Until(() => !s.Window.IsVisible && s.Model.Playback!.BackgroundAudio);
+        Assert.True(s.Model.Playback!.IsPlaying);
+        var closed = false;
+        s.Window.Closed += (_, _) => closed = true;
+        s.Model.Preferences.Put("backgroundPlayback", "stop");
+        s.Window.Close();
+        await Until(() => closed);
+    }
+
     [Fact]
     public void SleepTimerFiresOnceAndKeepsItsDeadlineAcrossChannels()
     {
@@ -26,11 +159,13 @@ public sealed class PlaybackTests
         Assert.False(timer.TakeDue(start.AddMinutes(31)));
     }
 
-    // The diagnostic modes run as the program does: the built MineLin.dll, pointed at an in-process stand-in.
+    // The diagnostic modes run as the program does: the built MineLin.dll, pointed at an in-process stand-in
+    // (--diagnose-window opens the window on the test run's X display).
     [Theory]
-    [InlineData("--diagnose-engine")]
-    [InlineData("--diagnose-source")]
-    public async Task DiagnosticModeExitsCleanAgainstTheStandIn(string mode)
+    [InlineData("--diagnose-engine", "\"initialized\":true")]
+    [InlineData("--diagnose-source", "\"authenticated\":true")]
+    [InlineData("--diagnose-window", "\"nativeWindowAttached\":true")]
+    public async Task DiagnosticModeExitsCleanAgainstTheStandIn(string mode, string reached)
     {
         var folder = Directory.CreateTempSubdirectory("minelin-diagnose-").FullName;
         await using var server = await StandIn.Start(Path.Combine(AppContext.BaseDirectory, "data.json"), 0, Path.Combine(folder, "state.json"));
@@ -46,54 +181,8 @@ public sealed class PlaybackTests
         var output = await process.StandardOutput.ReadToEndAsync();
         await process.WaitForExitAsync();
         Assert.True(process.ExitCode == 0, output);
+        Assert.Contains(reached, output);
         Assert.DoesNotContain("\"failed\"", output);
         try { Directory.Delete(folder, true); } catch (IOException) { }
-    }
-
-    [AvaloniaFact]
-    public async Task ExperimentLivePlays()
-    {
-        var folder = Directory.CreateTempSubdirectory("minelin-play-").FullName;
-        await using var server = await StandIn.Start(Path.Combine(AppContext.BaseDirectory, "data.json"), 0, Path.Combine(folder, "state.json"));
-        var model = new MainModel(new FrogClient(server: new Uri(server.Urls.First() + "/")), folder, new MemorySecrets()) { Username = "demo", Password = "haslo-demo-12345", RememberAccount = false };
-        await model.Login();
-        Assert.True(model.LoggedIn, model.Error);
-        var window = new MainWindow(model);
-        window.Show();
-        await model.Navigate(Section.Live, "catalog");
-        await model.Play(model.Channels[0]);
-        for (var i = 0; i < 200 && model.Playback?.IsPlaying != true; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
-        Assert.True(model.Playback!.IsPlaying, model.Error + model.Playback.Status);
-        var tracks = window.FindControl<Avalonia.Controls.Button>("TracksButton")!;
-        var flyout = (Avalonia.Controls.MenuFlyout)tracks.Flyout!;
-        flyout.ShowAt(tracks);
-        Dispatcher.UIThread.RunJobs();
-        var pp = (Avalonia.Controls.Primitives.Popup)typeof(Avalonia.Controls.Primitives.PopupFlyoutBase).GetProperty("Popup", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)!.GetValue(flyout)!;
-        var presenter = (ItemsControl)pp.Child!;
-        Console.Error.WriteLine($"PROBE items={flyout.Items.Count} presenterItems={presenter.ItemCount} src={presenter.ItemsSource?.GetType()} same={ReferenceEquals(presenter.ItemsSource, flyout.Items)} open={flyout.IsOpen}");
-        Console.Error.WriteLine($"PROBE view={presenter.Items.Count} containers={presenter.GetRealizedContainers().Count()} presenterParent={presenter.Parent?.GetType()}");
-        flyout.Hide(); Dispatcher.UIThread.RunJobs(); flyout.ShowAt(tracks); Dispatcher.UIThread.RunJobs();
-        Console.Error.WriteLine($"PROBE second view={presenter.Items.Count} count={presenter.ItemCount} containers={presenter.GetRealizedContainers().Count()}");
-        flyout.Hide(); Dispatcher.UIThread.RunJobs();
-        var settings = window.FindControl<Avalonia.Controls.Button>("SettingsButton")!;
-        var f2 = (MenuFlyout)settings.Flyout!;
-        var pp2 = (Avalonia.Controls.Primitives.Popup)typeof(Avalonia.Controls.Primitives.PopupFlyoutBase).GetProperty("Popup", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)!.GetValue(f2)!;
-        Console.Error.WriteLine($"PROBE A child before={pp2.Child?.GetType()}");
-        f2.Items.Clear(); f2.ShowAt(settings); Dispatcher.UIThread.RunJobs();
-        Console.Error.WriteLine($"PROBE A items={f2.Items.Count} presenter={((ItemsControl)pp2.Child!).Items.Count}");
-        f2.Hide(); Dispatcher.UIThread.RunJobs();
-        var menu = window.FindControl<Avalonia.Controls.ContextMenu>("VideoMenu")!;
-        var surface = window.FindControl<Avalonia.Controls.Control>("VideoSurface")!;
-        Console.Error.WriteLine($"PROBE surfaceTop={TopLevel.GetTopLevel(surface)?.GetType()} ctx={surface.ContextMenu == menu}");
-        var top = (Window)TopLevel.GetTopLevel(surface)!;
-        Console.Error.WriteLine($"PROBE topsize={top.ClientSize} surface={surface.Bounds} hit={top.InputHitTest(new Avalonia.Point(600, 300))?.GetType().Name}");
-        top.MouseDown(new Avalonia.Point(600, 300), Avalonia.Input.MouseButton.Right); top.MouseUp(new Avalonia.Point(600, 300), Avalonia.Input.MouseButton.Right);
-        Dispatcher.UIThread.RunJobs();
-        Console.Error.WriteLine($"PROBE menu items={menu.Items.Count} open={menu.IsOpen}");
-        window.KeyPress(Key.PageUp, RawInputModifiers.None, PhysicalKey.PageUp, null);
-        for (var i = 0; i < 200 && model.PlayingEntry?.Title != model.Channels[1].Title; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
-        Assert.Equal(model.Channels[1].Title, model.PlayingEntry?.Title);
-        await model.Shutdown();
-        window.Close();
     }
 }

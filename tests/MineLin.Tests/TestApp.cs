@@ -14,10 +14,10 @@ public static class TestApp
 }
 
 /// <summary>A vault held in memory, for models that must not touch the system's.</summary>
-sealed class MemorySecrets : ISecretStore
+sealed class MemorySecrets(bool available = true) : ISecretStore
 {
     public readonly Dictionary<string, string> Values = [];
-    public bool Available => true;
+    public bool Available => available;
     public Task<string?> Read(string key) => Task.FromResult(Values.GetValueOrDefault(key));
     public Task Write(string key, string value) { Values[key] = value; return Task.CompletedTask; }
     public Task Delete(string key) { Values.Remove(key); return Task.CompletedTask; }
