@@ -357,7 +357,8 @@ public partial class MainWindow
         }
         gestureStart = null;
         gestureMode = 0;
-        e.Pointer.Capture(null);
+        // Only the surface's own capture is released: dropping a panel row's capture cancels its Tapped.
+        if (ReferenceEquals(e.Pointer.Captured, VideoSurface)) e.Pointer.Capture(null);
     }
 
     private void VideoPointerExited(object? s, PointerEventArgs e)

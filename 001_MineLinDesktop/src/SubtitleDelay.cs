@@ -16,7 +16,7 @@ internal static class SubtitleDelay
     public static bool HasOverride => Milliseconds != 0;
     /// <summary>For example "+0,5 s" or "−1,2 s"; null without an override.</summary>
     public static string? Label => HasOverride
-        ? (Milliseconds > 0 ? "+" : "−") + (Math.Abs(Milliseconds) / 1000d).ToString("0.0") + " s"
+        ? (Milliseconds > 0 ? "+" : "−") + (Math.Abs(Milliseconds) / 1000d).ToString("0.0", System.Globalization.CultureInfo.GetCultureInfo("pl-PL")) + " s"
         : null;
 
     public static void Set(MediaPlayer? player, long milliseconds)
