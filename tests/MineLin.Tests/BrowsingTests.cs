@@ -13,37 +13,15 @@ namespace MineLin.Tests;
 /// <summary>Browsing jobs through MainModel and the windows, signed in to the stand-in (stubs/FrogServer) on a free port.</summary>
 public sealed class BrowsingTests
 {
-    sealed class Session : IAsyncDisposable
+    sealed class Session : StandInSession
     {
-        public readonly string Folder = Directory.CreateTempSubdirectory("minelin-browsing-").FullName;
-        public WebApplication Server = null!;
-        public MainModel Model = null!;
         public Entry Find(Section section, string title) => section == Section.Live
             ? Model.Channels.First(x => x.Title == title) : Model.Items.Concat(Model.HomeShelves.SelectMany(s => s.Entries)).First(x => x.Title == title);
-        public async ValueTask DisposeAsync()
-        {
-            await Model.Shutdown(); Model.Dispose(); await Server.DisposeAsync();
-            try { Directory.Delete(Folder, true); } catch (IOException) { }
-        }
     }
 
-    static async Task<Session> SignIn(Action<AppPreferences>? before = null)
-    {
-        var session = new Session();
-        session.Server = await StandIn.Start(Path.Combine(AppContext.BaseDirectory, "data.json"), 0, Path.Combine(session.Folder, "state.json"));
-        session.Model = new MainModel(new FrogClient(server: new Uri(session.Server.Urls.First() + "/")), session.Folder, new MemorySecrets())
-            { Username = "demo", Password = "haslo-demo-12345", RememberAccount = false };
-        before?.Invoke(session.Model.Preferences);
-        await session.Model.Login();
-        Assert.True(session.Model.LoggedIn, session.Model.Error);
-        return session;
-    }
+    static Task<Session> SignIn(Action<AppPreferences>? before = null) => StandInSession.SignIn<Session>(false, before);
 
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
-        Assert.True(done());
-    }
+    static Task Until(Func<bool> done) => StandInSession.Until(done, 5);
 
     [AvaloniaFact]
     public async Task HomeGreetsANewUserWithAHeroAndShelves()

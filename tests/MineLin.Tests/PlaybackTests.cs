@@ -17,12 +17,8 @@ namespace MineLin.Tests;
 /// xvfb-run), the sleep timer, and the diagnostic modes run as processes against the stand-in on a free port.</summary>
 public sealed class PlaybackTests
 {
-    sealed class Session : IAsyncDisposable
+    sealed class Session : StandInSession
     {
-        public readonly string Folder = Directory.CreateTempSubdirectory("minelin-playback-").FullName;
-        public WebApplication Server = null!;
-        public MainModel Model = null!;
-        public MainWindow Window = null!;
         public string Playing => Model.PlayingEntry?.Title ?? "";
         // Keys are given to the main window itself: the picture that takes the focus lives in the video's overlay window.
         public void Key(Key key, RawInputModifiers modifiers = RawInputModifiers.None) { Window.Focus(); Window.KeyPress(key, modifiers, PhysicalKey.None, null); }
@@ -31,32 +27,11 @@ public sealed class PlaybackTests
             await Model.Navigate(section, "catalog");
             return section == Section.Live ? Model.Channels.First(x => x.Title == title) : Model.Items.First(x => x.Title == title);
         }
-        public async ValueTask DisposeAsync()
-        {
-            await Model.Shutdown(); Window.Close(); Model.Dispose(); await Server.DisposeAsync();
-            try { Directory.Delete(Folder, true); } catch (IOException) { }
-        }
     }
 
-    // The window is made first, as the program does, so it observes the player the sign-in creates.
-    static async Task<Session> SignIn()
-    {
-        var session = new Session();
-        session.Server = await StandIn.Start(Path.Combine(AppContext.BaseDirectory, "data.json"), 0, Path.Combine(session.Folder, "state.json"));
-        session.Model = new MainModel(new FrogClient(server: new Uri(session.Server.Urls.First() + "/")), session.Folder, new MemorySecrets())
-            { Username = "demo", Password = "haslo-demo-12345", RememberAccount = false };
-        session.Window = new MainWindow(session.Model);
-        session.Window.Show();
-        await session.Model.Login();
-        Assert.True(session.Model.LoggedIn, session.Model.Error);
-        return session;
-    }
+    static Task<Session> SignIn() => StandInSession.SignIn<Session>(true);
 
-    static async Task Until(Func<bool> done, int seconds = 10)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < end;) { Dispatcher.UIThread.RunJobs(); await Task.Delay(25); }
-        Assert.True(done());
-    }
+    static Task Until(Func<bool> done, int seconds = 10) => StandInSession.Until(done, seconds);
 
     [AvaloniaFact]
     public async Task LiveChannelFollowsChannelKeysAndGoesBackToTheLastOne()
