@@ -20,7 +20,7 @@ public sealed partial class MainModel
         Busy = true;
         try
         {
-            client.OfflineOnly = offline;
+            client.OfflineOnly = Poster.OfflineOnly = offline;
             // Online, the source checks the password. Offline nothing can check it, so only what
             // this device already holds for the account opens: the catalogue cache or downloaded files.
             if (!offline) await client.Authenticate(candidate, token);

@@ -431,6 +431,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
         var token = Begin();
         Busy = true;
         relatedHistory.Clear();
+        heroEntry = null;
         ShowDetail = ShowPlayer = false;
         section = target;
         mode = targetMode;
@@ -1474,7 +1475,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
         return warning;
     }
     public IReadOnlyList<Entry> Channels => Rows(Section.Live);
-    public async Task<IReadOnlyList<Programme>> ChannelGuide(Entry channel, CancellationToken token = default)
+    public async Task<IReadOnlyList<Programme>> ChannelGuide(Entry channel, CancellationToken token = default, bool refresh = false)
     {
         if (account is not { } current) return [];
         // The guide cache key is the local date plus the channel id, for example "2024-05-01|42".
@@ -1487,7 +1488,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
         try
         {
             if (guideData.TryGetValue(key, out found)) return found;
-            var guide = await client.Guide(current, Preferred(channel), token);
+            var guide = await client.Guide(current, Preferred(channel), token, refresh);
             token.ThrowIfCancellationRequested();
             // A guide fetched for a previous account is discarded and not cached.
             if (account != current) return [];
@@ -1524,12 +1525,12 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
             {
                 token.ThrowIfCancellationRequested();
                 if (account != current) return;
-                // A forced refresh drops only today's cached entry for the channel, right before
-                // fetching it again.
+                // A forced refresh drops today's entry for the channel, right before fetching it
+                // again from the source.
                 if (refresh) guideData.Remove(day + "|" + channel.Id);
                 // Errors are counted consecutively. A success resets the count, and the third
                 // failure in a row aborts the scan.
-                try { await ChannelGuide(channel, token); errors = 0; }
+                try { await ChannelGuide(channel, token, refresh); errors = 0; }
                 catch (SourceException) { if (++errors >= 3) { GuideProgress = "Przerwano po kolejnych błędach źródła. Wyniki są niepełne."; return; } }
                 checkedCount++;
                 GuideProgress = $"Ramówka: {checkedCount}/{channels.Count} kanałów";

@@ -142,7 +142,7 @@ public partial class MainWindow
     {
         // With no playback, both track lists are empty, so the menu shows "Napisy · brak" and
         // leaves out the audio section.
-        var subtitles = model.Playback?.SubtitleTracks ?? [];
+        var subtitles = (model.Playback?.SubtitleTracks ?? []).Where(t => t.Id != -1).ToList();
         if (subtitles.Count == 0)
         {
             yield return Heading("Napisy · brak");
@@ -173,7 +173,7 @@ public partial class MainWindow
             yield return Item("Dostosuj opóźnienie…", () => subtitleDialog?.Show());
         }
 
-        var audio = model.Playback?.AudioTracks ?? [];
+        var audio = (model.Playback?.AudioTracks ?? []).Where(t => t.Id != -1).ToList();
         // An audio picker appears only when there is more than one track, since a single track
         // leaves nothing to choose.
         if (audio.Count > 1)

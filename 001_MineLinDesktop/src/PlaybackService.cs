@@ -83,8 +83,8 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
     }
     internal object DiagnosticStats() => new
     {
-        videoDecoded = media?.Statistics.DecodedVideo ?? 0,
-        audioDecoded = media?.Statistics.DecodedAudio ?? 0,
+        VideoDecoded = media?.Statistics.DecodedVideo ?? 0,
+        AudioDecoded = media?.Statistics.DecodedAudio ?? 0,
         displayedPictures = media?.Statistics.DisplayedPictures ?? 0,
         nativeWindowAttached = OperatingSystem.IsWindows() ? Player.Hwnd != 0 : OperatingSystem.IsMacOS() ? Player.NsObject != 0 : Player.XWindow != 0
     };
@@ -225,10 +225,9 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
     /// </summary>
     public void Seek(long milliseconds) { if (Player.IsSeekable) Player.Time = Math.Clamp(milliseconds, 0, Math.Max(0, Player.Length)); }
     /// <summary>
-    /// While the seek bar is dragged, Position is not moved under the pointer, and a resume jump
-    /// still waiting is dropped so it cannot override the user's own seek.
+    /// While the seek bar is dragged, Position is not moved under the pointer.
     /// </summary>
-    public void EnterDragging() { dragging = true; pendingResume = 0; }
+    public void EnterDragging() => dragging = true;
     public void ExitDragging() => dragging = false;
     public void SetVolume(double volume) => Player.Volume = (int)Math.Clamp(volume, 0, 100);
     public void Audio(TrackChoice? choice) { if (choice != null) Player.SetAudioTrack(choice.Id); }

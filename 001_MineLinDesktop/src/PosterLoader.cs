@@ -1,4 +1,3 @@
-#nullable disable
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -21,7 +20,7 @@ public sealed partial class Poster
     {
       return;
     }
-    CachedImage item;
+    CachedImage? item;
     lock (Gate)
     {
       Cache.TryGetValue(url, out item);
@@ -29,8 +28,8 @@ public sealed partial class Poster
     if (item == null)
     {
       int epoch = cacheEpoch;
-      string file = directory == null ? null : Path.Combine(directory, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url))) + ".png");
-      Bitmap bitmap = null;
+      string? file = directory == null ? null : Path.Combine(directory, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url))) + ".png");
+      Bitmap? bitmap = null;
       try
       {
         if (file != null && File.Exists(file))
@@ -51,7 +50,7 @@ public sealed partial class Poster
               File.Move(file + ".tmp", file, true);
               if (Interlocked.Increment(ref writes) % 100 == 0)
               {
-                TrimDisk(directory);
+                TrimDisk(directory!);
               }
             }
           }

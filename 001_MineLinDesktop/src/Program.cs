@@ -32,6 +32,9 @@ internal static class Program
   {
     return AppBuilder.Configure<App>()
       .UsePlatformDetect()
+      // No window has a menu of its own, so X11 windows and pop-ups do not register one with a
+      // desktop's global menu service; the tray menu is exported apart from this.
+      .With(new X11PlatformOptions { UseDBusMenu = false })
       .WithInterFont();
   }
 }

@@ -61,7 +61,7 @@ public sealed class RemindersWindow : Window
             var remove = new Button { Content = "Usuń", VerticalAlignment = VerticalAlignment.Center };
             remove.Click += (_, _) =>
             {
-                try { model.Reminders.Remove(row.Id); }
+                try { model.Reminders.Remove(row.Id); notice.Text = "Usunięto przypomnienie."; }
                 catch (SourceException error) { notice.Text = error.Message; }
             };
             Grid.SetColumn(remove, 1); panel.Children.Add(remove);

@@ -276,13 +276,13 @@ public sealed class FrogClient : IDisposable
         cache?.Write("detail", "series-" + entry.Id, detail); return detail;
     }, token);
 
-    public Task<IReadOnlyList<Programme>> Guide(Account account, Entry channel, CancellationToken token = default) => Task.Run<IReadOnlyList<Programme>>(async () =>
+    public Task<IReadOnlyList<Programme>> Guide(Account account, Entry channel, CancellationToken token = default, bool refresh = false) => Task.Run<IReadOnlyList<Programme>>(async () =>
     {
         // The cache key includes today's local date, so each day's guide is fetched anew and
         // entries from earlier days are never read back.
         var key = DateTime.Today.ToString("yyyy-MM-dd") + "-" + channel.Id;
         token.ThrowIfCancellationRequested();
-        var cache = Cache; if (cache?.Read<Programme[]>("guide", key) is { } cached) return cached;
+        var cache = Cache; if (!refresh && cache?.Read<Programme[]>("guide", key) is { } cached) return cached;
         using var document = await Json(account, "get_simple_data_table", token, ("stream_id", channel.Id));
         var listings = JsonValues.Object(document.RootElement, "epg_listings");
         if (listings.ValueKind != JsonValueKind.Array) return Array.Empty<Programme>();
@@ -369,9 +369,7 @@ public static class JsonValues
     {
         var value = Object(element, key);
         var text = value.ValueKind switch { JsonValueKind.Number => value.GetRawText(), JsonValueKind.String => value.GetString()!.Trim(), _ => "" };
-        if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)) return number;
-        // "12.0" or 1.5e3 are cut to whole numbers; values beyond the long range fall back.
-        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var real) && Math.Abs(real) < 9e18 ? (long)real : fallback;
+        return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number) ? number : fallback;
     }
 
     public static string First(params string[] values) => values.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";
