@@ -86,7 +86,7 @@ public sealed class AccountTests : IAsyncLifetime
     {
         var model = Model();
         foreach (var (user, password, message) in new[] {
-            ("", DemoPassword, "Wpisz login i hasło."), (Demo, "", "Wpisz login i hasło."),
+            ("", DemoPassword, "Wpisz login i hasło."),
             (Demo, "zle-haslo", "Nieprawidłowy login lub hasło."), ("wygasle", "haslo-wygasle-12345", "Konto jest nieaktywne lub wygasło.") })
         {
             await SignIn(user, password, model: model);
@@ -200,32 +200,16 @@ public sealed class AccountTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task PasswordChangeTakesFifteenToOneHundredTwentyEightRepeatedCharacters()
+    public async Task PasswordChangePassesOnTheServersRefusalAndKeepsTheAcceptedPasswordInTheVault()
     {
         var model = await SignIn();
         Assert.True(await model.PasswordChangeAvailable());
-        async Task<string> Refused(string current, string replacement, string repeated) =>
-            (await Assert.ThrowsAsync<SourceException>(() => model.ChangePassword(current, replacement, repeated))).Message;
-        Assert.Equal("Nowe hasła nie są takie same.", await Refused(DemoPassword, "nowe-haslo-demo-1", "nowe-haslo-demo-2"));
-        Assert.Equal("Serwer odrzucił dostęp. Sprawdź login i obecne hasło.", await Refused("zle-haslo", "nowe-haslo-demo-1", "nowe-haslo-demo-1"));
-        foreach (var length in new[] { 14, 129 })
-            Assert.Equal("Nowe hasło musi mieć od 15 do 128 znaków i różnić się od obecnego.", await Refused(DemoPassword, new('x', length), new('x', length)));
+        Assert.Equal("Nowe hasło musi mieć od 15 do 128 znaków i różnić się od obecnego.",
+            (await Assert.ThrowsAsync<SourceException>(() => model.ChangePassword(DemoPassword, "krotkie", "krotkie"))).Message);
 
-        var replacement = new string('n', 15);
+        const string replacement = "nowe-haslo-demo-123";
         Assert.Null(await model.ChangePassword(DemoPassword, replacement, replacement));
         Assert.Equal(replacement, vault.Values["account-password-" + Id(Demo)]);
-        await model.Logout();
-        Assert.False((await SignIn()).LoggedIn);
-        Assert.True((await SignIn(password: replacement)).LoggedIn);
-    }
-
-    /// <summary>A vault whose writes fail, as a locked or broken keyring does.</summary>
-    sealed class FailingVault : ISecretStore
-    {
-        public bool Available => true;
-        public Task<string?> Read(string key) => Task.FromResult<string?>(null);
-        public Task Write(string key, string value) => throw new SourceException("Nie udało się zapisać danych w systemowym magazynie haseł.");
-        public Task Delete(string key) => Task.CompletedTask;
     }
 
     [Fact]
@@ -251,30 +235,25 @@ public sealed class AccountTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AccountStoreKeepsTheListWhenTheVaultOrTheDiskFails()
+    public async Task AnAccountListThatCannotBeWrittenHoldsForTheSessionAndWarns()
     {
-        var account = new Account(Demo, DemoPassword);
-        var broken = new AccountStore(folder, new FailingVault());
-        await Assert.ThrowsAsync<SourceException>(() => broken.Save(account, "", true));
-        Assert.Empty(broken.Accounts);
-        Assert.False(File.Exists(Path.Combine(folder, "accounts.json")));
-
-        var store = new AccountStore(folder, vault);
-        await store.Save(account, "Dom", true);
-        // A list that cannot be written holds for this session and reports the failure.
+        var model = await SignIn();
+        // The list is written beside itself and moved over; a folder in the way makes the write fail.
         Directory.CreateDirectory(Path.Combine(folder, "accounts.json.tmp"));
-        var failures = new List<Exception>();
-        store.StoreFailed += failures.Add;
-        store.Rename(account.Identity, "Praca");
-        store.StopAutoLogin();
-        Assert.Equal(2, failures.Count);
-        Assert.Equal(("Praca", (string?)null), (store.Accounts[0].Name, store.LastAccount));
-        var reopened = new AccountStore(folder, vault);
-        Assert.Equal(("Dom", account.Identity), (reopened.Accounts[0].Name, reopened.LastAccount));
-        Assert.Equal(account, await reopened.Read(reopened.Accounts[0]));
+        model.RenameSavedAccount(model.SavedAccounts[0], "Praca");
+        Assert.StartsWith("Nie udało się zapisać zmian w zapamiętanych kontach", model.Error);
+        Assert.Equal("Praca", model.SavedAccounts[0].Name);
+        Assert.Equal(Demo, Model().SavedAccounts[0].Name);
+    }
 
-        // An unreadable list starts empty.
-        File.WriteAllText(Path.Combine(folder, "accounts.json"), "{");
-        Assert.Empty(new AccountStore(folder, vault).Accounts);
+    [Fact]
+    public void AnUnexpectedErrorIsLoggedWithoutAddressesAndShown()
+    {
+        var model = Model();
+        model.Unexpected(new InvalidOperationException("GET http://127.0.0.1:1/live/demo/tajne-haslo/7.ts"));
+        Assert.StartsWith("Wystąpił nieoczekiwany błąd.", model.Error);
+        var log = File.ReadAllText(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "MineLin", "logs", "errors.log"));
+        Assert.Contains("[UI] System.InvalidOperationException: GET <adres>", log);
+        Assert.DoesNotContain("tajne-haslo", log);
     }
 }

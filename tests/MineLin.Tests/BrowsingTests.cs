@@ -39,6 +39,20 @@ public sealed class BrowsingTests
     }
 
     [AvaloniaFact]
+    public async Task EachPageShowsAHeroOfItsOwnTitles()
+    {
+        await using var s = await SignIn();
+        var model = s.Model;
+        // Hovering a card makes it the hero; another page starts from its own titles.
+        model.SetHero(s.Find(Section.Series, "Rodzina Nowaków"));
+        Assert.Equal("Rodzina Nowaków", model.HeroTitle);
+        await model.Navigate(Section.Movies);
+        Assert.Contains(model.ActiveHero!, model.Items);
+        await model.Navigate(Section.Movies, "history");
+        Assert.Null(model.ActiveHero);
+    }
+
+    [AvaloniaFact]
     public async Task CataloguesFilterSortAndShowEachVariantOnce()
     {
         await using var s = await SignIn();
@@ -183,6 +197,21 @@ public sealed class BrowsingTests
         await Until(() => lists[1].ItemsSource is BatchCollection<ProgrammeMatch> { Count: > 0 });
         window.Close();
         Assert.False(s.Model.GuideBusy);
+    }
+
+    [AvaloniaFact]
+    public async Task RefreshingTheGuideAsksTheSourceForEachChannelAgain()
+    {
+        await using var s = await SignIn();
+        await s.Model.ScanGuide();
+        // Each channel's answer is cached on disk; a refresh writes every one anew.
+        var cached = Directory.GetFiles(Path.Combine(s.Folder, "cache"), "*-guide-*").ToDictionary(x => x, File.GetLastWriteTimeUtc);
+        Assert.NotEmpty(cached);
+        var window = new GuideWindow(s.Model);
+        window.Show();
+        window.GetVisualDescendants().OfType<Button>().First(x => x.Content as string == "Odśwież ramówkę").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Until(() => cached.All(x => File.GetLastWriteTimeUtc(x.Key) > x.Value));
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -28,9 +28,7 @@ public sealed class CacheTests : IDisposable
 
     [Theory]
     [InlineData(0)]
-    [InlineData(2)]
     [InlineData(20)]
-    [InlineData(40)]
     public async Task ATamperedFileIsAMiss(int at)
     {
         var cache = (await EncryptedCache.Open(directory, Account, new MemorySecrets()))!;

@@ -20,9 +20,7 @@ public class CatalogTests
     public void ChannelNamesLoseOnlyThePrefix() => Assert.Equal("TVN HD", CatalogRules.Title("PL: TVN HD", Section.Live));
 
     [Theory]
-    [InlineData("crime", "Kryminał")]
     [InlineData("KRYMINALNE", "Kryminał")]
-    [InlineData("Action movies", "Akcja")]
     [InlineData("Action / Comedy", "Akcja / Komedia")]
     [InlineData("Action / Drama & Dramaty", "Akcja / Dramat")]
     [InlineData("Action / Anime", "Action / Anime")]

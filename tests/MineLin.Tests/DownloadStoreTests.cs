@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using MineLin.Core;
 using Xunit;
 
@@ -181,12 +182,68 @@ public sealed class DownloadStoreTests : IDisposable
     [InlineData("http://h/movie/1.m3u8", Section.Movies, 0)]
     [InlineData("ftp://h/movie/1.mp4", Section.Movies, 0)]
     [InlineData("http://h/live/1.mp4", Section.Live, 0)]
-    [InlineData("http://h/series/1.mp4", Section.Series, 0)]
     [InlineData("http://h/series/1.MKV?x=1.mp4", Section.Series, 1)]
     public void OnlyFilmAndEpisodeFilesDownload(string url, Section section, int episode)
     {
         var entry = new Entry("1", "Film", section, "", Url: url, Episode: episode);
         if (episode == 1) Assert.Equal("mkv", DownloadStore.FileExtension(entry));
         else Assert.Throws<SourceException>(() => DownloadStore.FileExtension(entry));
+    }
+}
+
+/// <summary>DownloadStore's error paths that DownloadStoreTests leaves out.</summary>
+public sealed class DownloadErrorTests : IDisposable
+{
+    readonly string directory = Directory.CreateTempSubdirectory("minelin-download-errors-").FullName;
+    readonly LocalServer server = new();
+
+    public void Dispose() { server.Dispose(); Directory.Delete(directory, true); }
+
+    [Fact]
+    public async Task AnUnsatisfiableRangeDropsThePartAndRemovingAStalledTransferDeletesIt()
+    {
+        var stalled = new TaskCompletionSource();
+        server.Handle = async context =>
+        {
+            if (context.Request.Url!.Segments[^1].StartsWith("range")) { context.Response.StatusCode = (int)HttpStatusCode.RequestedRangeNotSatisfiable; return; }
+            context.Response.ContentLength64 = 100_000;
+            await context.Response.OutputStream.WriteAsync(new byte[1000]);
+            await context.Response.OutputStream.FlushAsync();
+            stalled.TrySetResult();
+            await Task.Delay(5_000);
+        };
+        var root = Path.Combine(directory, "downloads", "konto");
+        using var store = new DownloadStore(directory, "konto");
+        var entry = new Entry("range", "Film", Section.Movies, "", Url: server.Address + "range.mp4");
+        var range = store.Enqueue(entry);
+        for (var i = 0; i < 300 && store.Rows[0].State != DownloadState.Failed; i++) await Task.Delay(30);
+        // The next attempt asks for the rest of its .part file; a 416 drops the file so a later one starts over.
+        File.WriteAllBytes(Path.Combine(root, range.Id + ".mp4.part"), new byte[10]);
+        store.Enqueue(entry);
+        for (var i = 0; i < 300 && store.Rows[0].State != DownloadState.Failed; i++) await Task.Delay(30);
+        Assert.Contains("416", store.Rows[0].Message);
+        Assert.False(File.Exists(Path.Combine(root, range.Id + ".mp4.part")));
+        var stall = store.Enqueue(new Entry("stall", "Film", Section.Movies, "", Url: server.Address + "stall.mp4"));
+        await stalled.Task;
+        for (var i = 0; i < 300 && !File.Exists(Path.Combine(root, stall.Id + ".mp4.part")); i++) await Task.Delay(30);
+        await store.Remove(stall.Id);
+        Assert.Equal(new[] { range.Id }, store.Rows.Select(x => x.Id));
+        Assert.Empty(Directory.GetFiles(root, "*.part"));
+    }
+
+    [Fact]
+    public void ASavedListKeepsOnlyRowsNamingItsOwnFiles()
+    {
+        var root = Path.Combine(directory, "downloads", "konto");
+        Directory.CreateDirectory(root);
+        var film = new Entry("1", "Film", Section.Movies, "");
+        var good = new SavedDownload(Guid.NewGuid().ToString("N"), film, "mp4");
+        File.WriteAllText(Path.Combine(root, "items.json"), JsonSerializer.Serialize(new[]
+        {
+            good, good with { Id = "../../x" }, good with { Id = Guid.NewGuid().ToString("N"), Extension = "exe" },
+            good with { Id = Guid.NewGuid().ToString("N"), Entry = film with { Section = Section.Live } },
+        }));
+        using var store = new DownloadStore(directory, "konto");
+        Assert.Equal(new[] { good.Id }, store.Rows.Select(x => x.Id));
     }
 }

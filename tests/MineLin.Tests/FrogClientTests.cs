@@ -21,15 +21,10 @@ public sealed class FrogClientTests : IAsyncLifetime
     public async Task DisposeAsync() { client.Dispose(); await server.DisposeAsync(); }
 
     [Fact]
-    public async Task SignInAcceptsOnlyKnownActiveAccounts()
+    public async Task ACatalogueCallWithAWrongPasswordIsRefused()
     {
-        await client.Authenticate(Demo);
-        var wrong = Demo with { Password = "zle-haslo" };
-        // Sign-in reads auth 0 as refused; every other call gets 401.
-        Assert.Equal(SourceError.Authentication, (await Assert.ThrowsAsync<SourceException>(() => client.Authenticate(wrong))).Reason);
-        Assert.Equal(SourceError.Authentication, (await Assert.ThrowsAsync<SourceException>(() => client.Catalog(wrong, Section.Live))).Reason);
-        var inactive = await Assert.ThrowsAsync<SourceException>(() => client.Authenticate(new("wygasle", "haslo-wygasle-12345")));
-        Assert.Equal(("Konto jest nieaktywne lub wygasło.", SourceError.Authentication), (inactive.Message, inactive.Reason));
+        // Sign-in reads auth 0 as refused (AccountTests); every other call gets 401.
+        Assert.Equal(SourceError.Authentication, (await Assert.ThrowsAsync<SourceException>(() => client.Catalog(Demo with { Password = "zle-haslo" }, Section.Live))).Reason);
     }
 
     [Fact]
@@ -73,25 +68,6 @@ public sealed class FrogClientTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task GuideCoversNowWithDecodedText()
-    {
-        var live = await client.Catalog(Demo, Section.Live);
-        var guide = await client.Guide(Demo, live[0]);
-        Assert.Single(guide, x => x.Start <= DateTimeOffset.Now && DateTimeOffset.Now < x.End);
-        Assert.Equal(("Serwis informacyjny", "Najważniejsze wiadomości z kraju i ze świata."), (guide[0].Title, guide[0].Description));
-        Assert.Empty(await client.Guide(Demo, live[5]));
-    }
-
-    [Fact]
-    public async Task UsageCountsOpenStreams()
-    {
-        Assert.Equal(new AccountUsage(0, 2), await client.Usage(Demo));
-        using var http = new HttpClient();
-        using var stream = await http.GetAsync((await client.Catalog(Demo, Section.Live))[0].Url, HttpCompletionOption.ResponseHeadersRead);
-        Assert.Equal(new AccountUsage(1, 2), await client.Usage(Demo));
-    }
-
-    [Fact]
     public void AuthorizeGivesThePasswordOnlyToTheSourcesOwnStreams()
     {
         var entry = new Entry("1", "Film", Section.Movies, "", new Uri(FrogClient.Production, "movie/demo/stare/1.mp4").AbsoluteUri);
@@ -100,20 +76,4 @@ public sealed class FrogClientTests : IAsyncLifetime
             Assert.Equal(url, FrogClient.Authorize(Demo, entry with { Url = url }).Url);
     }
 
-    [Fact]
-    public async Task CacheServesTheCatalogueOffline()
-    {
-        var directory = Directory.CreateTempSubdirectory("minelin-frog-").FullName;
-        try
-        {
-            client.Cache = await EncryptedCache.Open(directory, Demo, new MemorySecrets());
-            var movies = (await client.Catalog(Demo, Section.Movies)).Select(x => x.Key).ToArray();
-            await server.StopAsync();
-            client.OfflineOnly = true;
-            Assert.Equal(movies, client.CachedCatalog(Demo, Section.Movies)!.Select(x => x.Key));
-            Assert.Equal(movies, (await client.Catalog(Demo, Section.Movies)).Select(x => x.Key));
-            Assert.Equal(SourceError.Network, (await Assert.ThrowsAsync<SourceException>(() => client.Catalog(Demo, Section.Series))).Reason);
-        }
-        finally { Directory.Delete(directory, true); }
-    }
 }

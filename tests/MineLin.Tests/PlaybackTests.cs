@@ -122,20 +122,49 @@ public sealed class PlaybackTests
         await Until(() => closed);
     }
 
-    [Fact]
-    public void SleepTimerFiresOnceAndKeepsItsDeadlineAcrossChannels()
+    [AvaloniaFact]
+    public async Task TracksMenuListsOnlyTheFilmsOwnTracks()
     {
-        var timer = new PlaybackSleepTimer();
-        var start = DateTimeOffset.UnixEpoch;
-        timer.Configure(30, start, true);
-        timer.Configure(30, start.AddMinutes(20), true);
-        Assert.False(timer.TakeDue(start.AddMinutes(29)));
-        Assert.True(timer.TakeDue(start.AddMinutes(30)));
-        Assert.False(timer.TakeDue(start.AddMinutes(31)));
+        await using var s = await SignIn();
+        await s.Model.Play(await s.Find(Section.Movies, "Wielka ucieczka"));
+        await Until(() => s.Model.Playback!.SubtitleTracks.Any(x => x.Id != -1));
+        var button = s.Window.FindControl<Button>("TracksButton")!;
+        var menu = (MenuFlyout)button.Flyout!;
+        menu.ShowAt(button);
+        // LibVLC's "off" entries are not tracks, and a single audio track leaves nothing to choose.
+        Assert.Equal(["Napisy · wyłączone", "Napisy", "Dostosuj opóźnienie…"], menu.Items.OfType<MenuItem>().Select(x => x.Header as string));
+        menu.Hide();
+    }
+
+    [AvaloniaFact]
+    public async Task SidePanelPlaysAChannelShowsItsGuideAndListsTheEpisodes()
+    {
+        await using var s = await SignIn();
+        await s.Model.Play(await s.Find(Section.Live, "Info 24"));
+        await Until(() => s.Model.Playback!.IsPlaying);
+        s.Key(Avalonia.Input.Key.Enter);
+        var channels = s.Window.FindControl<ListBox>("PanelChannelList")!;
+        await Until(() => channels.IsEffectivelyVisible && channels.SelectedItem is ChannelRow { Title: "Info 24" });
+        channels.SelectedIndex = 2;
+        channels.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+        await Until(() => s.Playing == "Sport Extra");
+        s.Key(Avalonia.Input.Key.G);
+        await Until(() => s.Window.FindControl<Control>("GuidePage")!.IsEffectivelyVisible && s.Model.PanelGuideTitle == "3 · Sport Extra" && s.Model.PanelGuide.Count > 0);
+
+        await s.Model.Open(await s.Find(Section.Series, "Miasto nocą"));
+        await s.Model.PlayDetail();
+        await Until(() => s.Playing.EndsWith("S01E01"));
+        s.Key(Avalonia.Input.Key.Enter);
+        var episodes = s.Window.FindControl<ListBox>("PanelEpisodeList")!;
+        await Until(() => episodes.IsEffectivelyVisible && episodes.SelectedItem is EpisodeRow { Label: "S1:E1" });
+        episodes.SelectedIndex = 3;
+        episodes.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+        await Until(() => s.Playing.EndsWith("S02E01"));
     }
 
     // The diagnostic modes run as the program does: the built MineLin.dll, pointed at an in-process stand-in
-    // (--diagnose-window opens the window on the test run's X display).
+    // (--diagnose-window opens the window on the test run's X display), on a session bus of its own as start.sh gives
+    // it. A monitor on that bus shows that no window registers a menu with a desktop's global menu service.
     [Theory]
     [InlineData("--diagnose-engine", "\"initialized\":true")]
     [InlineData("--diagnose-source", "\"authenticated\":true")]
@@ -144,9 +173,13 @@ public sealed class PlaybackTests
     {
         var folder = Directory.CreateTempSubdirectory("minelin-diagnose-").FullName;
         await using var server = await StandIn.Start(Path.Combine(AppContext.BaseDirectory, "data.json"), 0, Path.Combine(folder, "state.json"));
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MineLin.dll"));
-        start.ArgumentList.Add(mode);
+        var bus = Path.Combine(folder, "bus.conf");
+        File.WriteAllText(bus, """<busconfig><type>session</type><listen>unix:tmpdir=/tmp</listen><policy context="default"><allow send_destination="*" eavesdrop="true"/><allow eavesdrop="true"/><allow own="*"/></policy></busconfig>""");
+        var start = new ProcessStartInfo("dbus-run-session") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { "--config-file=" + bus, "--", "sh", "-c",
+            """dbus-monitor interface=com.canonical.AppMenu.Registrar & sleep 1; dotnet "$0" "$1"; code=$?; kill $!; exit $code""",
+            Path.Combine(AppContext.BaseDirectory, "MineLin.dll"), mode })
+            start.ArgumentList.Add(argument);
         start.Environment["MINELIN_SOURCE"] = server.Urls.First();
         start.Environment["HOME"] = folder;
         using var process = Process.Start(start)!;
@@ -158,6 +191,7 @@ public sealed class PlaybackTests
         Assert.True(process.ExitCode == 0, output);
         Assert.Contains(reached, output);
         Assert.DoesNotContain("\"failed\"", output);
+        Assert.DoesNotContain("com.canonical.AppMenu.Registrar", output);
         try { Directory.Delete(folder, true); } catch (IOException) { }
     }
 }

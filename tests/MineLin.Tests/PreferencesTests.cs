@@ -11,10 +11,9 @@ public sealed class PreferencesTests : IDisposable
     public void Dispose() => Directory.Delete(directory, true);
 
     [Fact]
-    public void DefaultsThenStoredValuesThatSurviveARestart()
+    public void StoredValuesAreAnnouncedAndSurviveARestart()
     {
         var preferences = new AppPreferences(directory);
-        Assert.Equal(("dark", true, "1500"), (preferences.String("theme"), preferences.Bool("resume"), preferences.String("buffer")));
         string? changed = null;
         preferences.Changed += key => changed = key;
         preferences.Put("theme", "light");

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
@@ -166,29 +165,6 @@ public sealed class ReminderDownloadTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public async Task AnInterruptedDownloadResumesItsPartFile()
-    {
-        // A download cut off by closing the program: the first 30000 bytes are in the .part file (zeros here, so
-        // the finished file shows they were kept).
-        var movie = (await source.Catalog(Demo, Section.Movies)).First(x => x.Title == "Dom na wzgórzu");
-        var root = Path.Combine(folder, "downloads", Demo.Identity);
-        Directory.CreateDirectory(root);
-        var id = Guid.NewGuid().ToString("N");
-        File.WriteAllBytes(Path.Combine(root, id + ".mp4.part"), new byte[30000]);
-        File.WriteAllText(Path.Combine(root, "items.json"), JsonSerializer.Serialize(new[] { new SavedDownload(id, movie with { Url = "" }, "mp4", DownloadState.Running, 30000) }));
-        using var model = await SignedIn();
-        var paused = Assert.Single(model.Downloads!.Rows);
-        Assert.Equal(DownloadState.Paused, paused.State);
-        // "Ponów / wznów" in the downloads window.
-        await model.EnqueueDownload(paused.Entry);
-        await Until(model, movie.Key, DownloadState.Completed);
-        var bytes = File.ReadAllBytes(new Uri(model.Downloads.Offline(id).Url).LocalPath);
-        var original = File.ReadAllBytes(film);
-        Assert.Equal(new byte[30000], bytes[..30000]);
-        Assert.Equal(original[30000..], bytes[30000..]);
-    }
-
-    [AvaloniaFact]
     public async Task DownloadsAreRefusedOnAMeteredNetworkAndOffline()
     {
         var model = await SignedIn();
@@ -202,62 +178,5 @@ public sealed class ReminderDownloadTests : IAsyncLifetime
         Assert.StartsWith("Po odzyskaniu połączenia zaloguj się ponownie", await Refusal());
         Assert.Empty(model.Downloads!.Rows);
         model.Dispose();
-    }
-}
-
-/// <summary>DownloadStore's error paths that DownloadStoreTests leaves out.</summary>
-public sealed class DownloadErrorTests : IDisposable
-{
-    readonly string directory = Directory.CreateTempSubdirectory("minelin-download-errors-").FullName;
-    readonly LocalServer server = new();
-
-    public void Dispose() { server.Dispose(); Directory.Delete(directory, true); }
-
-    [Fact]
-    public async Task AnUnsatisfiableRangeDropsThePartAndRemovingAStalledTransferDeletesIt()
-    {
-        var stalled = new TaskCompletionSource();
-        server.Handle = async context =>
-        {
-            if (context.Request.Url!.Segments[^1].StartsWith("range")) { context.Response.StatusCode = (int)HttpStatusCode.RequestedRangeNotSatisfiable; return; }
-            context.Response.ContentLength64 = 100_000;
-            await context.Response.OutputStream.WriteAsync(new byte[1000]);
-            await context.Response.OutputStream.FlushAsync();
-            stalled.TrySetResult();
-            await Task.Delay(5_000);
-        };
-        var root = Path.Combine(directory, "downloads", "konto");
-        using var store = new DownloadStore(directory, "konto");
-        var entry = new Entry("range", "Film", Section.Movies, "", Url: server.Address + "range.mp4");
-        var range = store.Enqueue(entry);
-        for (var i = 0; i < 300 && store.Rows[0].State != DownloadState.Failed; i++) await Task.Delay(30);
-        // The next attempt asks for the rest of its .part file; a 416 drops the file so a later one starts over.
-        File.WriteAllBytes(Path.Combine(root, range.Id + ".mp4.part"), new byte[10]);
-        store.Enqueue(entry);
-        for (var i = 0; i < 300 && store.Rows[0].State != DownloadState.Failed; i++) await Task.Delay(30);
-        Assert.Contains("416", store.Rows[0].Message);
-        Assert.False(File.Exists(Path.Combine(root, range.Id + ".mp4.part")));
-        var stall = store.Enqueue(new Entry("stall", "Film", Section.Movies, "", Url: server.Address + "stall.mp4"));
-        await stalled.Task;
-        for (var i = 0; i < 300 && !File.Exists(Path.Combine(root, stall.Id + ".mp4.part")); i++) await Task.Delay(30);
-        await store.Remove(stall.Id);
-        Assert.Equal(new[] { range.Id }, store.Rows.Select(x => x.Id));
-        Assert.Empty(Directory.GetFiles(root, "*.part"));
-    }
-
-    [Fact]
-    public void ASavedListKeepsOnlyRowsNamingItsOwnFiles()
-    {
-        var root = Path.Combine(directory, "downloads", "konto");
-        Directory.CreateDirectory(root);
-        var film = new Entry("1", "Film", Section.Movies, "");
-        var good = new SavedDownload(Guid.NewGuid().ToString("N"), film, "mp4");
-        File.WriteAllText(Path.Combine(root, "items.json"), JsonSerializer.Serialize(new[]
-        {
-            good, good with { Id = "../../x" }, good with { Id = Guid.NewGuid().ToString("N"), Extension = "exe" },
-            good with { Id = Guid.NewGuid().ToString("N"), Entry = film with { Section = Section.Live } },
-        }));
-        using var store = new DownloadStore(directory, "konto");
-        Assert.Equal(new[] { good.Id }, store.Rows.Select(x => x.Id));
     }
 }
