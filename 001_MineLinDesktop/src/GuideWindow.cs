@@ -61,8 +61,9 @@ public sealed class GuideWindow : Window
             // guide.
             selected = channel; search.Text = ""; selection.Cancel(); selection.Dispose(); selection = new(); var token = selection.Token; heading.Text = channel.Title;
             // The token check after the await covers a load that finished just as another channel
-            // was picked; only the latest selection's guide is shown.
-            try { var guide = await model.ChannelGuide(channel, token); if (!token.IsCancellationRequested) programmes.ItemsSource = guide; }
+            // was picked; only the latest selection's guide is shown, and not over the matches of a
+            // search typed while it loaded.
+            try { var guide = await model.ChannelGuide(channel, token); if (!token.IsCancellationRequested && (search.Text?.Trim().Length ?? 0) < 2) programmes.ItemsSource = guide; }
             catch (OperationCanceledException) { }
             catch (SourceException ex) { progress.Text = ex.Message; }
         };

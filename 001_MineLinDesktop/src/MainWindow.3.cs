@@ -31,6 +31,8 @@ public partial class MainWindow
                 Guard(async () =>
                 {
                     await model.ScanGuide();
+                    // The panel's own scan is over, so closing the panel no longer cancels one.
+                    panelScan = false;
                     // The scan is awaited, and by the time it finishes the user may have switched
                     // tabs or closed the panel; refreshing then would move the selection in a list
                     // that is no longer shown.

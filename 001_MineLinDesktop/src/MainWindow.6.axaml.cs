@@ -144,10 +144,10 @@ namespace MineLin.Desktop
                     // devices count, and a device lacking a METERED line yields an empty string.
                     var devices = (await completed).Split("\n\n").Where(s => s.Contains("100 (connected)")).Select(s => s.Split('\n').FirstOrDefault(x => x.StartsWith("GENERAL.METERED:")) ?? "").ToArray();
                     // Any metered connected device makes the whole connection metered.
-                    if (devices.Any(s => s.EndsWith(":yes") || s.EndsWith(":guess-yes"))) return NetworkCost.Metered;
+                    if (devices.Any(s => s.EndsWith(":yes") || s.EndsWith(":yes (guessed)"))) return NetworkCost.Metered;
                     // Unmetered needs at least one connected device, and every one of them must
                     // report no; anything else falls through to Unknown.
-                    if (devices.Length > 0 && devices.All(s => s.EndsWith(":no") || s.EndsWith(":guess-no"))) return NetworkCost.Unmetered;
+                    if (devices.Length > 0 && devices.All(s => s.EndsWith(":no") || s.EndsWith(":no (guessed)"))) return NetworkCost.Unmetered;
                 }
                 catch (Exception ex) when (ex is Win32Exception or IOException) { }
             }

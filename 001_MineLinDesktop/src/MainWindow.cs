@@ -413,8 +413,9 @@ public partial class MainWindow : Window
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
             }
         }
-        catch
+        catch (Exception error)
         {
+            model.Unexpected(error, "UI");
         }
     }
     private void VersionClick(object s, RoutedEventArgs e) => Guard(model.ChangeDetailVersion);

@@ -8,8 +8,8 @@ namespace MineLin.Desktop;
 
 /// <summary>
 /// Wraps one LibVLC engine and player for the UI; public state changes are raised through
-/// PropertyChanged, and the transition semaphore serialises Play, Stop, fault classification and
-/// shutdown.
+/// PropertyChanged, and the transition semaphore serialises Play, Stop, fault classification, the
+/// quality report and shutdown.
 /// </summary>
 public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
 {
@@ -179,8 +179,11 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
         await Task.Run(() =>
         {
             Player.Stop();
+            // The address is parsed before the old media is released, so a malformed one leaves
+            // the field holding live media.
+            var address = new Uri(entry.Url);
             media?.Dispose();
-            media = new Media(engine, new Uri(entry.Url));
+            media = new Media(engine, address);
             foreach (var option in MediaOptions(preferences)) media.AddOption(option);
         }, token);
         // Cancellation is rechecked after the background swap, so a cancelled Play never starts
@@ -314,6 +317,11 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
     public string QualityReport()
     {
         if (disposed || Entry is null) return "Brak odtwarzanego materiału.";
+        // As in Fault, Wait(0) does not block: while a Play or Stop holds the semaphore, media may
+        // be in the middle of being replaced or disposed, so only the status is reported.
+        if (!transition.Wait(0)) return Status;
+        try
+        {
         var lines = new List<string>();
         var source = Source();
         MediaTrack? videoTrack = null;
@@ -341,6 +349,8 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
             lines.Add($"Przepływ wejściowy: {stats.InputBitrate * 8000:0} kb/s · uszkodzone pakiety: {stats.DemuxCorrupted}");
         }
         return string.Join('\n', lines);
+        }
+        finally { transition.Release(); }
     }
     private void Tick()
     {

@@ -36,6 +36,7 @@ public sealed partial class DownloadStore : IDisposable
     private readonly string root;
     private readonly string manifest;
     private readonly HttpClient http;
+    private readonly bool ownsHttp;
     private readonly object gate = new();
     private readonly SemaphoreSlim transfer = new(1, 1);
     private readonly Dictionary<string, CancellationTokenSource> active = new(StringComparer.Ordinal);
@@ -55,6 +56,7 @@ public sealed partial class DownloadStore : IDisposable
         root = Path.Combine(directory, "downloads", identity);
         Directory.CreateDirectory(root);
         manifest = Path.Combine(root, "items.json");
+        ownsHttp = http is null;
         this.http = http ?? new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         try
         {
@@ -147,13 +149,14 @@ public sealed partial class DownloadStore : IDisposable
             // The token source is registered before the task starts so that Pause and Shutdown can
             // reach it at once.
             active[item.Id] = source;
-            Update(item with { State = DownloadState.Queued, Message = "" });
+            Update(item with { State = DownloadState.Queued, Message = "" }, false);
             tasks[item.Id] = Run(item, entry.Url, source);
         }
+        Changed?.Invoke();
         return item;
     }
 
-    private void Update(SavedDownload row)
+    private void Update(SavedDownload row, bool raise = true)
     {
         lock (gate)
         {
@@ -161,8 +164,8 @@ public sealed partial class DownloadStore : IDisposable
             Save();
         }
         // The event is raised outside the lock so handlers can read Rows without blocking
-        // transfers.
-        Changed?.Invoke();
+        // transfers; Enqueue, which holds the lock, raises it after leaving.
+        if (raise) Changed?.Invoke();
     }
 
     private void Save()
@@ -243,7 +246,7 @@ public sealed partial class DownloadStore : IDisposable
             work = tasks.Values.ToArray();
         }
         // Shutdown waits for every transfer to stop; Dispose only cancels them and then disposes
-        // the client.
+        // the client, when the store created it.
         await Task.WhenAll(work).ConfigureAwait(false);
     }
 
@@ -254,6 +257,6 @@ public sealed partial class DownloadStore : IDisposable
             disposed = true;
             foreach (var source in active.Values.ToArray()) source.Cancel();
         }
-        http.Dispose();
+        if (ownsHttp) http.Dispose();
     }
 }

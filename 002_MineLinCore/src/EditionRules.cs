@@ -27,7 +27,7 @@ public static class EditionRules
         var suffix = Suffix.Match(value.Trim());
         // A suffix counts only with a title before it, so a title made only of "LEKTOR" gets no
         // label from it.
-        if (suffix.Success && value[..suffix.Index].Trim().Length > 0) labels.Add(suffix.Value);
+        if (suffix.Success && value.Trim()[..suffix.Index].Trim().Length > 0) labels.Add(suffix.Value);
         var prefix = Prefix.Match(title);
         if (prefix.Success) labels.Add(prefix.Value);
         if (labels.Count == 0) return new EditionInfo([], false);
@@ -59,7 +59,7 @@ public static class EditionRules
         // An explicit SubtitlesOnly flag overrides parsing; parsed subtitle-only is cancelled by
         // any Polish audio track.
         return new EditionInfo(labels, entry.SubtitlesOnly ?? raw.SubtitlesOnly &&
-            !(entry.AudioLanguages ?? []).Any(x => x == "pl" || x.StartsWith("pl-")));
+            !(entry.AudioLanguages ?? []).Any(x => x.Split('-')[0] is "pl" or "pol"));
     }
 
     public static bool Allowed(Entry entry, string mode = "polish")

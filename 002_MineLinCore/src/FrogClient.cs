@@ -125,9 +125,10 @@ public sealed class FrogClient : IDisposable
             return entry;
         var parts = parsed.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
         // Stream paths have exactly four segments, kind/user/password/file; the user segment must
-        // match the account exactly, otherwise the entry is left unchanged.
+        // match the account's trimmed name, as addresses are built with it, otherwise the entry is
+        // left unchanged.
         var protocol = parts.Length == 4 && new[] { "live", "movie", "series" }.Contains(parts[0]);
-        if (!protocol || parts[1] != account.Username) return entry;
+        if (!protocol || parts[1] != account.Username.Trim()) return entry;
         // Cached entries may hold an older password, so the password segment is replaced with the
         // current one each time an entry leaves the cache.
         parts[2] = account.Password;

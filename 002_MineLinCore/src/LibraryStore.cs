@@ -122,13 +122,16 @@ public sealed class LibraryStore
     public void Begin(Entry entry, long position, long duration)
     {
         if (entry.Section == Section.Live) return;
-        // Begin neither takes the lock nor saves. The updated cycle and the removal from Completed
+        // Begin takes the lock but does not save. The updated cycle and the removal from Completed
         // persist only when a later locked call saves.
-        var cycle = (Cycles.GetValueOrDefault(entry.Key) ?? new()).Begin(position, duration);
-        Cycles[entry.Key] = cycle;
-        // Świadomie otwierany początek daje ekran startowy. Przygotowanie do wznowienia
-        // nie przesuwa jeszcze historii, więc przerwana wcześniejsza próba nie znika.
-        if (position <= 30_000) Completed.Remove(entry.Key);
+        lock (gate)
+        {
+            var cycle = (Cycles.GetValueOrDefault(entry.Key) ?? new()).Begin(position, duration);
+            Cycles[entry.Key] = cycle;
+            // Świadomie otwierany początek daje ekran startowy. Przygotowanie do wznowienia
+            // nie przesuwa jeszcze historii, więc przerwana wcześniejsza próba nie znika.
+            if (position <= 30_000) Completed.Remove(entry.Key);
+        }
     }
 
     public void Restart(Entry entry)

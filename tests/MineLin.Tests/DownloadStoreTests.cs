@@ -122,6 +122,10 @@ public sealed class DownloadStoreTests : IDisposable
         await store.Remove(row.Id);
         Assert.Empty(store.Rows);
         Assert.Empty(Directory.GetFiles(Path.Combine(directory, "downloads", "konto"), "*.mp4*"));
+        // A client handed in stays the caller's after the store is disposed.
+        using var shared = new HttpClient();
+        new DownloadStore(directory, "inne", shared).Dispose();
+        Assert.Equal(payload, await shared.GetByteArrayAsync(Film("film").Url));
     }
 
     [Fact]

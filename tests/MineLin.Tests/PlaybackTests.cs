@@ -46,6 +46,9 @@ public sealed class PlaybackTests
         await Until(() => s.Playing == channels[0].Title && s.Model.Playback!.IsPlaying);
         s.Key(Avalonia.Input.Key.PageDown);
         await Until(() => s.Playing == channels[^1].Title);
+        // A malformed address fails its Play; the media left behind still reports.
+        await Assert.ThrowsAsync<UriFormatException>(() => s.Model.Play(channels[0] with { Url = "bez adresu" }));
+        Assert.Contains("Przeplot", s.Model.Playback!.QualityReport());
     }
 
     [AvaloniaFact]
