@@ -17,4 +17,4 @@ if [ -z "${DISPLAY:-}" ]; then
   xvfb=$!
   sleep 1
 fi
-dbus-run-session -- bash -c 'printf minelin | gnome-keyring-daemon --unlock --components=secrets >/dev/null; exec dotnet 001_MineLinDesktop/bin/Debug/net10.0/MineLin.dll "$@"' minelin "$@"
+dbus-run-session -- bash -c 'printf minelin | gnome-keyring-daemon --unlock --components=secrets >/dev/null; exec dotnet MineLin.Desktop/bin/Debug/net10.0/MineLin.dll "$@"' minelin "$@"

@@ -22,69 +22,6 @@ using LibVLCSharp.Shared;
 
 namespace MineLin.Desktop
 {
-    public partial class MainWindow : Window
-    {
-        Control BuildEpisodeRow()
-        {
-            var panel = new Grid
-            {
-                ColumnDefinitions = new ColumnDefinitions("64,*"),
-                Background = Brushes.Transparent,
-                Margin = new Thickness(0, 3, 0, 3)
-            };
-            // Direct plus Bubble lets taps on the text children still reach the row handler.
-            panel.AddHandler(InputElement.TappedEvent, PanelEpisodeTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-            // An empty binding sets Tag to the episode item itself, which the tap handler can
-            // read.
-            panel.Bind(Control.TagProperty, new Avalonia.Data.Binding());
-
-            var label = new TextBlock { FontWeight = FontWeight.SemiBold };
-            label.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("Label"));
-            label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("AppAccentBrush"));
-            panel.Children.Add(label);
-
-            var title = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap };
-            Grid.SetColumn(title, 1);
-            title.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("Title"));
-            // The playing class follows the item's Playing value to highlight the current episode.
-            title.BindClass("playing", new Avalonia.Data.Binding("Playing"), null!);
-            panel.Children.Add(title);
-
-            return panel;
-        }
-    }
-
-    public sealed class MaterialIcon : PathIcon
-    {
-        public static readonly StyledProperty<string> IconNameProperty =
-            AvaloniaProperty.Register<MaterialIcon, string>(nameof(IconName), "");
-        /// <summary>
-        /// The icon table loads once per process, on first use of the type.
-        /// </summary>
-        static readonly System.Collections.Generic.Dictionary<string, string> Paths = Read();
-        /// <summary>
-        /// Styles written for PathIcon keep applying to this subclass.
-        /// </summary>
-        protected override Type StyleKeyOverride => typeof(PathIcon);
-        public string IconName { get => GetValue(IconNameProperty); set => SetValue(IconNameProperty, value); }
-        static System.Collections.Generic.Dictionary<string, string> Read()
-        {
-            using var stream = AssetLoader.Open(new Uri("avares://MineLin/Assets/material-icons.json"));
-            return System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(stream) ?? new System.Collections.Generic.Dictionary<string, string>();
-        }
-        public MaterialIcon()
-        {
-            Width = 20;
-            Height = 20;
-        }
-        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
-        {
-            base.OnPropertyChanged(change);
-            // An unknown or empty name leaves the previous Data unchanged.
-            if (change.Property == IconNameProperty && Paths.TryGetValue(IconName, out var path) && path.Length > 0) Data = Geometry.Parse(path);
-        }
-    }
-
     public sealed class NetworkPolicy(AppPreferences preferences)
     {
         NetworkCost cached = NetworkCost.Unknown;
