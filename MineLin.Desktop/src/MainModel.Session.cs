@@ -1,4 +1,5 @@
 using System.IO;
+using Avalonia.Threading;
 using MineLin.Core;
 
 namespace MineLin.Desktop;
@@ -42,7 +43,7 @@ public sealed partial class MainModel
                 TransferAllowed = async () => !Preferences.Bool("wifiOnly") || await network.Cost() == NetworkCost.Unmetered
             };
             // Transfers report from the thread pool; the downloads window follows the model's Downloads.
-            Downloads.Changed += () => Avalonia.Threading.Dispatcher.UIThread.Post(() => Changed(nameof(Downloads)));
+            Downloads.Changed += () => Dispatcher.UIThread.Post(() => Changed(nameof(Downloads)));
             // Each section's first load of an online session skips the cache, so the cache is
             // brought up to date once per sign-in and then serves offline work.
             if (!offline) foreach (var section in Enum.GetValues<Section>()) forceRefresh.Add(section);
@@ -185,5 +186,5 @@ public sealed partial class MainModel
     /// Writes what is still held in memory when the window closes: the position reached and, with
     /// it, the watch cycles the library has not saved yet.
     /// </summary>
-    public void FlushSettings() => SaveProgress();
+    public void FlushProgress() => SaveProgress();
 }

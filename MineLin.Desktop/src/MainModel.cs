@@ -262,8 +262,7 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
         if (PlayingLive) { await ChangeChannel(1); return; }
         if (PlayingEntry is { } current)
         {
-            var navigation = EpisodePlaybackQueue.Resolve(current, playbackEpisodes);
-            if (navigation.Following is { } next) await Play(next, false, false, false);
+            if (EpisodePlaybackQueue.Resolve(current, playbackEpisodes).Following is { } next) await Play(next, false, false, false);
         }
     }
     public string DetailWatchCount => Preferences.Bool("history") && detail is not null
@@ -545,20 +544,20 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
         if (raw is null) return [];
         // This is the synchronous fallback when PrepareIndexes has not run or the catalog list was
         // replaced. It builds the index on the calling thread.
-        if (!indexes.TryGetValue(section, out var index) || !ReferenceEquals(index.raw, raw))
+        if (!indexes.TryGetValue(section, out var cached) || !ReferenceEquals(cached.raw, raw))
         {
-            index = (raw, BuildIndex(section, raw, Preferences.String("subtitleEditions", "polish")));
-            indexes[section] = index;
+            cached = (raw, BuildIndex(section, raw, Preferences.String("subtitleEditions", "polish")));
+            indexes[section] = cached;
         }
         if (section == Section.Live && library is not null)
         {
             var list = library.Lists.FirstOrDefault(x => x.Id == library.ActiveChannelList && x.Channels);
             // A selected channel list supplies its own keys and restricts the lineup. With no
             // list, the stored channel order only reorders the full lineup.
-            var keys = (list?.Entries ?? library.ChannelOrder).Select(index.index.CanonicalKey).ToArray();
-            return ChannelLineup.Apply(index.index.Entries, keys, list is not null);
+            var keys = (list?.Entries ?? library.ChannelOrder).Select(cached.index.CanonicalKey).ToArray();
+            return ChannelLineup.Apply(cached.index.Entries, keys, list is not null);
         }
-        return index.index.Entries;
+        return cached.index.Entries;
     }
 
     internal IReadOnlyList<Entry> Options(Entry entry)
@@ -676,9 +675,8 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
             // clicked.
             if (entry.IsSeries && Options(entry).Count > 1)
             {
-                var preferred = Preferred(entry);
-                entry = preferred;
-                detail = preferred;
+                entry = Preferred(entry);
+                detail = entry;
                 DetailTitle = entry.Title;
             }
             if (entry.IsSeries)
@@ -1397,10 +1395,10 @@ public sealed partial class MainModel : INotifyPropertyChanged, IDisposable
 
     public async Task SelectSavedAccount(SavedAccount saved)
     {
-        var x = await accountStore.Read(saved);
+        var stored = await accountStore.Read(saved);
         Username = saved.Username;
-        Password = x?.Password ?? "";
-        RememberAccount = x is not null;
+        Password = stored?.Password ?? "";
+        RememberAccount = stored is not null;
     }
 
     public async Task RestoreAccount()

@@ -13,8 +13,9 @@ namespace MineLin.Desktop;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds the poster card in code with the same layout, colours and bindings as the card
-    /// template in MainWindow.axaml, so a change to one must be copied to the other.
+    /// Builds the poster card of the home shelves in code with the same layout and colours as the
+    /// card template in MainWindow.axaml, sized by the shelves' HomeCardWidth and HomePosterHeight,
+    /// so a change to the look of one must be copied to the other.
     /// </summary>
     IDataTemplate Card()
     {
@@ -53,7 +54,7 @@ public partial class MainWindow : Window
             b.Click+=EpisodeClick;
             // The outer grid's Auto column keeps the download button at its natural width while
             // the episode button fills the rest of the row.
-            var full=new Button { Content="Pobierz", Margin=new Thickness(10,0,0,8), [!TagProperty]=new Avalonia.Data.Binding(), [Grid.ColumnProperty]=1 }; full.Click+=DownloadClick; return new Grid { ColumnDefinitions=new ColumnDefinitions("*,Auto"), Children={ b,full } }; });
+            var download=new Button { Content="Pobierz", Margin=new Thickness(10,0,0,8), [!TagProperty]=new Avalonia.Data.Binding(), [Grid.ColumnProperty]=1 }; download.Click+=DownloadClick; return new Grid { ColumnDefinitions=new ColumnDefinitions("*,Auto"), Children={ b,download } }; });
     }
     Panel WrappedCards() => new WrapPanel{ Margin=new Thickness(0,0,9,0) };
     Panel Rows() => new StackPanel{ Orientation=Orientation.Horizontal };

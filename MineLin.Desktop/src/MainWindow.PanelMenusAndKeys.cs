@@ -111,7 +111,7 @@ public partial class MainWindow
 
     // --- Menu items ------------------------------------------------------------
 
-    private static void Fill(ItemCollection items, System.Collections.Generic.IEnumerable<Control> rows)
+    private static void Fill(ItemCollection items, IEnumerable<Control> rows)
     {
         items.Clear();
         foreach (var row in rows) items.Add(row);
@@ -140,7 +140,7 @@ public partial class MainWindow
     };
 
     /// <summary>Subtitles and audio track picker.</summary>
-    private System.Collections.Generic.IEnumerable<Control> TrackItems()
+    private IEnumerable<Control> TrackItems()
     {
         // With no playback, both track lists are empty, so the menu shows "Napisy · brak" and
         // leaves out the audio section.
@@ -199,7 +199,7 @@ public partial class MainWindow
     }
 
     /// <summary>The player's context menu and three-dot button.</summary>
-    internal System.Collections.Generic.IEnumerable<Control> PlayerItems(bool context)
+    internal IEnumerable<Control> PlayerItems(bool context)
     {
         var playback = model.Playback;
         var live = model.PlayingLive;
@@ -305,7 +305,6 @@ public partial class MainWindow
                 Fullscreen();
                 e.Handled = true;
             }
-            // Escape leaves shell fullscreen first, otherwise goes back a page.
             else if (e.Key == Key.Escape)
             {
                 // Leaving shell fullscreen comes before page navigation, so a single Escape never
@@ -354,10 +353,8 @@ public partial class MainWindow
         // An open panel's lists handle their own navigation keys.
         if (InPanel(e.Source)
             && e.Key is Key.Enter or Key.Space or Key.PageUp or Key.PageDown or Key.End or Key.Home or Key.Up or Key.Down)
-            return; // the lists answer for themselves
+            return;
 
-        // A digit on live TV enters a channel number instead of aliasing an unrelated
-        // action. Ctrl/Alt keep their mapped action.
         var live = model.PlayingLive;
         // Digits are taken as channel numbers only on live TV and without Ctrl or Alt, so
         // Ctrl/Alt+digit still reaches its mapped action.
@@ -412,7 +409,6 @@ public partial class MainWindow
             // Each Escape removes one layer, in the order chrome.Escape decides. Only when nothing
             // is left to close does it navigate back.
             case PlayerAction.Escape:
-                // Escape steps back one layer at a time.
                 switch (chrome.Escape(QualityInfo.IsVisible, fullscreen))
                 {
                     case EscapeStep.ClosePanel: ApplyPanel(); break;

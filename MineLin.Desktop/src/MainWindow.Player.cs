@@ -67,7 +67,7 @@ public partial class MainWindow
     /// <summary>
     /// Signs the last account in again while the launch overlay covers the window.
     /// </summary>
-    private async Task RestoreCameFromAsync()
+    private async Task RestoreAccountAsync()
     {
         try
         {

@@ -228,8 +228,8 @@ public partial class MainWindow
 
     private void ApplyLayout()
     {
-        var player = model.ShowPlayer;
-        var showNav = !player && !shellFullscreen;
+        var showPlayer = model.ShowPlayer;
+        var showNav = !showPlayer && !shellFullscreen;
         // The column width is changed together with visibility, and only when visibility changes,
         // so the layout is not invalidated needlessly.
         if (NavigationPanel.IsVisible != showNav)
@@ -237,14 +237,14 @@ public partial class MainWindow
             NavigationPanel.IsVisible = showNav;
             ShellGrid.ColumnDefinitions[0].Width = new GridLength(showNav ? 190 : 0);
         }
-        var margin = player ? default : new Thickness(26, 23);
+        var margin = showPlayer ? default : new Thickness(26, 23);
         if (ContentGrid.Margin != margin) ContentGrid.Margin = margin;
-        if (ShellStatus.IsVisible == player) ShellStatus.IsVisible = !player;
+        if (ShellStatus.IsVisible == showPlayer) ShellStatus.IsVisible = !showPlayer;
         // Everything below runs only when the player view actually switches on or off, not on
         // every layout refresh.
-        if (player == playerShown) return;
-        playerShown = player;
-        if (player)
+        if (showPlayer == playerShown) return;
+        playerShown = showPlayer;
+        if (showPlayer)
         {
             chrome.Activity(Environment.TickCount64);
             ApplyChrome();

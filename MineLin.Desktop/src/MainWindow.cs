@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         {
             if (key == "controlsSeconds")
             {
-                chrome.UiSeconds = model.Preferences.ControlsSeconds;
+                chrome.ControlsSeconds = model.Preferences.ControlsSeconds;
             }
             else if (key is "theme" or "accent" or "font" or "*")
             {
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             Opened += (_, _) =>
             {
                 LaunchOverlay.IsVisible = model.Preferences.Bool("animation", true);
-                _ = RestoreCameFromAsync();
+                _ = RestoreAccountAsync();
             };
         }
         if (restoreAccount)
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
             if (ClientSize.Width >= 1500 && !playerShown)
                 ShowPlayer();
         };
-        model.ReminderDue += reminder => Avalonia.Threading.Dispatcher.UIThread.Post(() => OpenReminder(reminder));
+        model.ReminderDue += reminder => Dispatcher.UIThread.Post(() => OpenReminder(reminder));
         model.PropertyChanged += (_, update) =>
         {
             // The observed service follows the model volume, and nothing happens while no playback
@@ -250,8 +250,8 @@ public partial class MainWindow : Window
         Video.SizeChanged += (_, _) => UpdateView();
         AddHandler(KeyDownEvent, WindowKeyDown, RoutingStrategies.Tunnel);
         Closing += WindowClosing;
-        // Settings are written out once the window has fully closed.
-        Closed += (_, _) => model.FlushSettings();
+        // Progress is written out once the window has fully closed.
+        Closed += (_, _) => model.FlushProgress();
     }
 
     private void CreateTray()
@@ -263,10 +263,10 @@ public partial class MainWindow : Window
         }
         // The asset stream only needs to live while the icon is built and is disposed at the end
         // of the method.
-        using var uri = AssetLoader.Open(new Uri("avares://MineLin/Assets/obvelix.ico"));
+        using var iconStream = AssetLoader.Open(new Uri("avares://MineLin/Assets/obvelix.ico"));
         tray = new TrayIcon
         {
-            Icon = new WindowIcon(uri),
+            Icon = new WindowIcon(iconStream),
             ToolTipText = "MineLin",
             IsVisible = true
         };
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
             // handed to the shell's default handler.
             var vlc = @"C:\Program Files\VideoLAN\VLC\vlc.exe";
             var vlcx86 = @"C:\Program Files (x86)\VideoLAN\VLC\vlc.exe";
-            var exe = System.IO.File.Exists(vlc) ? vlc : System.IO.File.Exists(vlcx86) ? vlcx86 : null;
+            var exe = File.Exists(vlc) ? vlc : File.Exists(vlcx86) ? vlcx86 : null;
             if (exe is not null)
             {
                 var info = new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = false };
@@ -479,7 +479,7 @@ public partial class MainWindow : Window
     private void SavedAccountSelection(object s, SelectionChangedEventArgs e)
     {
         // Only the first newly selected account is used.
-        if (e.AddedItems.Count > 0 && e.AddedItems[0] is MineLin.Core.SavedAccount account)
+        if (e.AddedItems.Count > 0 && e.AddedItems[0] is SavedAccount account)
         {
             Guard(() => model.SelectSavedAccount(account));
         }

@@ -18,7 +18,7 @@ internal sealed class PlayerChrome(int overlayMs, int cursorMs)
     public string? Panel { get; private set; }
 
     /// <summary>Seconds the overlay stays after activity (the "controlsSeconds" preference).</summary>
-    public int UiSeconds
+    public int ControlsSeconds
     {
         get => (int)(overlay.HideAfterMs / 1000);
         set
