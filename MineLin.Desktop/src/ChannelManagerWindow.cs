@@ -34,9 +34,9 @@ public sealed class ChannelManagerWindow : Window
         Grid.SetRow(list, 2); panel.Children.Add(list);
         var actions = new WrapPanel { Orientation = Orientation.Horizontal };
         Grid.SetRow(actions, 3); panel.Children.Add(actions);
-        Button(actions, "Wyżej", () => Move(-1)); Button(actions, "Niżej", () => Move(1));
+        AddButton(actions, "Wyżej", () => Move(-1)); AddButton(actions, "Niżej", () => Move(1));
         actions.Children.Add(position);
-        Button(actions, "Przenieś na pozycję", () =>
+        AddButton(actions, "Przenieś na pozycję", () =>
         {
             // The spinner is 1-based and MoveChannel takes a 0-based index, so position 1 becomes
             // index 0; an empty spinner counts as 1.
@@ -44,7 +44,7 @@ public sealed class ChannelManagerWindow : Window
         });
         // Restoring the provider order is offered only when the active list carries this exact
         // label.
-        if (model.ActiveChannelListLabel == "Wszystkie kanały") Button(actions, "Kolejność dostawcy", () => { model.ResetChannelOrder(); Reload(); });
+        if (model.ActiveChannelListLabel == "Wszystkie kanały") AddButton(actions, "Kolejność dostawcy", () => { model.ResetChannelOrder(); Reload(); });
         list.SelectionChanged += (_, _) =>
         {
             // Keeps the spinner in step with the selection, so picking the third channel shows 3.
@@ -79,7 +79,7 @@ public sealed class ChannelManagerWindow : Window
         if (selected is not null) list.SelectedItem = model.Channels.FirstOrDefault(x => x.Key == selected);
     }
 
-    private static void Button(WrapPanel panel, string label, Action action)
+    private static void AddButton(WrapPanel panel, string label, Action action)
     {
         var button = new Button { Content = label, Margin = new Thickness(0, 0, 8, 8) };
         button.Click += (_, _) => action();

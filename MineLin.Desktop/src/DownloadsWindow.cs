@@ -59,7 +59,7 @@ public sealed class DownloadsWindow : Window
                 button.Click += async (_, _) =>
                 {
                     try { await action(); }
-                    catch (Exception error) when (error is SourceException or System.IO.IOException or UnauthorizedAccessException or OperationCanceledException)
+                    catch (Exception error) when (error is SourceException or IOException or UnauthorizedAccessException or OperationCanceledException)
                         { notice.Text = error is SourceException ? error.Message : error is OperationCanceledException ? "Anulowano." : "Nie można zapisać lub usunąć pliku. Sprawdź uprawnienia i wolne miejsce."; }
                 };
                 actions.Children.Add(button);
@@ -75,8 +75,7 @@ public sealed class DownloadsWindow : Window
                     // "MineLin" below.
                     var safe = new string(row.Entry.Title.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray()).Trim(' ', '.');
                     if (safe.Length > 100) safe = safe[..100];
-                    var picker = StorageProvider;
-                    var target = await picker.SaveFilePickerAsync(new FilePickerSaveOptions
+                    var target = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
                     {
                         Title = "Zapisz kopię pobranego filmu",
                         SuggestedFileName = (safe.Length == 0 ? "MineLin" : safe) + "." + row.Extension,

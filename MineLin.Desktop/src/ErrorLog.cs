@@ -29,7 +29,7 @@ internal static partial class ErrorLog
         }
         catch (Exception logging) when (logging is IOException or UnauthorizedAccessException)
         {
-            // Presentation logging must never create a second failure.
+            // Logging an error must never create a second failure.
         }
     }
 }

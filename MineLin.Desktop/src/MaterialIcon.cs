@@ -13,16 +13,16 @@ namespace MineLin.Desktop
         /// <summary>
         /// The icon table loads once per process, on first use of the type.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<string, string> Paths = Read();
+        static readonly Dictionary<string, string> Paths = Read();
         /// <summary>
         /// Styles written for PathIcon keep applying to this subclass.
         /// </summary>
         protected override Type StyleKeyOverride => typeof(PathIcon);
         public string IconName { get => GetValue(IconNameProperty); set => SetValue(IconNameProperty, value); }
-        static System.Collections.Generic.Dictionary<string, string> Read()
+        static Dictionary<string, string> Read()
         {
             using var stream = AssetLoader.Open(new Uri("avares://MineLin/Assets/material-icons.json"));
-            return System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(stream) ?? new System.Collections.Generic.Dictionary<string, string>();
+            return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(stream) ?? new Dictionary<string, string>();
         }
         public MaterialIcon()
         {

@@ -4,21 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.Versioning;
 using System.Linq;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Data;
-using Avalonia.Interactivity;
-using Avalonia.Input;
-using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
-using Avalonia.Media;
-using Avalonia.Platform;
 using MineLin.Core;
-using LibVLCSharp.Avalonia;
-using LibVLCSharp.Shared;
 
 namespace MineLin.Desktop
 {
@@ -71,7 +59,7 @@ namespace MineLin.Desktop
                     if (process is null) return NetworkCost.Unknown;
                     // Both pipes are drained while the process runs so a full buffer cannot block
                     // it before exit.
-                    var completed = process.StandardOutput.ReadToEndAsync();
+                    var output = process.StandardOutput.ReadToEndAsync();
                     var errors = process.StandardError.ReadToEndAsync();
                     using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
                     try { await process.WaitForExitAsync(timeout.Token); }
@@ -79,7 +67,7 @@ namespace MineLin.Desktop
                     await errors;
                     // nmcli's terse output separates devices with a blank line; only connected
                     // devices count, and a device lacking a METERED line yields an empty string.
-                    var devices = (await completed).Split("\n\n").Where(s => s.Contains("100 (connected)")).Select(s => s.Split('\n').FirstOrDefault(x => x.StartsWith("GENERAL.METERED:")) ?? "").ToArray();
+                    var devices = (await output).Split("\n\n").Where(s => s.Contains("100 (connected)")).Select(s => s.Split('\n').FirstOrDefault(x => x.StartsWith("GENERAL.METERED:")) ?? "").ToArray();
                     // Any metered connected device makes the whole connection metered.
                     if (devices.Any(s => s.EndsWith(":yes") || s.EndsWith(":yes (guessed)"))) return NetworkCost.Metered;
                     // Unmetered needs at least one connected device, and every one of them must

@@ -104,7 +104,6 @@ public sealed class PlatformSecretStore(string directory) : ISecretStore
                 magic.CopyTo(buffer.AsSpan(offset, magic.Length));
                 offset += magic.Length;
                 protectedBytes.CopyTo(buffer.AsSpan(offset, protectedBytes.Length));
-                offset += protectedBytes.Length;
                 encrypted = buffer;
             }
             catch (CryptographicException) { throw new SourceException("Nie udało się zaszyfrować danych w magazynie systemu Windows."); }

@@ -15,7 +15,7 @@ namespace MineLin.Desktop;
 public sealed class SettingsWindow : Window {
   private readonly MainModel model;
   private readonly StackPanel body = new() { Spacing = 14, Margin = new Thickness(24) };
-  private readonly TextBlock notice = new() { TextWrapping = global::Avalonia.Media.TextWrapping.Wrap };
+  private readonly TextBlock notice = new() { TextWrapping = TextWrapping.Wrap };
 
   public SettingsWindow(MainModel model) {
     this.model = model;
@@ -64,30 +64,30 @@ public sealed class SettingsWindow : Window {
         stack.Children.Add(combo);
       }
       if (definition.Description.Length > 0)
-        stack.Children.Add(new TextBlock { Text = definition.Description, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, Foreground = Brushes.Gray, FontSize = 12 });
+        stack.Children.Add(new TextBlock { Text = definition.Description, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Gray, FontSize = 12 });
       body.Children.Add(stack);
     }
     if (category == "Dźwięk")
-      body.Children.Add(new TextBlock { Text = "Odtwarzacz desktopowy korzysta z wbudowanych dekoderów dźwięku. Nie wymaga przełączania dekodera znanego z Androida.", TextWrapping = global::Avalonia.Media.TextWrapping.Wrap });
+      body.Children.Add(new TextBlock { Text = "Odtwarzacz desktopowy korzysta z wbudowanych dekoderów dźwięku. Nie wymaga przełączania dekodera znanego z Androida.", TextWrapping = TextWrapping.Wrap });
     if (category is "Odtwarzanie" or "Napisy")
-      body.Children.Add(new TextBlock { Text = "Obraz jest zawsze w jakości dostawcy (bez limitów i przycinania). Zmiana bufora i domyślnego wyglądu napisów działa od kolejnego uruchomienia materiału. Parametry obrazu sprawdzisz w odtwarzaczu: ⚙ → Informacje o obrazie (I).", TextWrapping = global::Avalonia.Media.TextWrapping.Wrap });
+      body.Children.Add(new TextBlock { Text = "Obraz jest zawsze w jakości dostawcy (bez limitów i przycinania). Zmiana bufora i domyślnego wyglądu napisów działa od kolejnego uruchomienia materiału. Parametry obrazu sprawdzisz w odtwarzaczu: ⚙ → Informacje o obrazie (I).", TextWrapping = TextWrapping.Wrap });
     if (category == "Historia i prywatność")
-      Action("Wyczyść historię", async () => { if (await Confirm("Wyczyścić historię?", "Usuniesz pozycje wznowienia, statystyki i liczniki obejrzeń. Ulubione oraz konta pozostaną.")) { model.ClearHistory(); notice.Text = "Wyczyszczono historię."; } });
+      AddAction("Wyczyść historię", async () => { if (await Confirm("Wyczyścić historię?", "Usuniesz pozycje wznowienia, statystyki i liczniki obejrzeń. Ulubione oraz konta pozostaną.")) { model.ClearHistory(); notice.Text = "Wyczyszczono historię."; } });
     if (category == "Pamięć i kopia ustawień") {
-      Action("Wyczyść pamięć plakatów", () => { Poster.ClearCache(); notice.Text = "Wyczyszczono pamięć plakatów."; return Task.CompletedTask; });
-      Action("Eksportuj ustawienia", Export);
-      Action("Importuj ustawienia", Import);
-      body.Children.Add(new TextBlock { Text = "Kopia ustawień nie zawiera haseł, kont ani list.", TextWrapping = global::Avalonia.Media.TextWrapping.Wrap });
+      AddAction("Wyczyść pamięć plakatów", () => { Poster.ClearCache(); notice.Text = "Wyczyszczono pamięć plakatów."; return Task.CompletedTask; });
+      AddAction("Eksportuj ustawienia", Export);
+      AddAction("Importuj ustawienia", Import);
+      body.Children.Add(new TextBlock { Text = "Kopia ustawień nie zawiera haseł, kont ani list.", TextWrapping = TextWrapping.Wrap });
     }
     if (category == "O aplikacji")
-      body.Children.Add(new TextBlock { Text = "MineLin Desktop · wersja rozwojowa\n\nInterfejs: Avalonia\nOdtwarzanie: VideoLAN LibVLC / LibVLCSharp\nIkony: Google Material Icons (Apache 2.0)\n\nLogo pochodzi z aplikacji MineLin na Androida. Pełne licencje znajdują się w folderze Licencje paczki aplikacji.", TextWrapping = global::Avalonia.Media.TextWrapping.Wrap });
+      body.Children.Add(new TextBlock { Text = "MineLin Desktop · wersja rozwojowa\n\nInterfejs: Avalonia\nOdtwarzanie: VideoLAN LibVLC / LibVLCSharp\nIkony: Google Material Icons (Apache 2.0)\n\nLogo pochodzi z aplikacji MineLin na Androida. Pełne licencje znajdują się w folderze Licencje paczki aplikacji.", TextWrapping = TextWrapping.Wrap });
     // The same notice control is reattached on each rebuild after Clear detached it, and its text
     // is reset so a message from another category is not shown.
     body.Children.Add(notice);
     notice.Text = "";
   }
 
-  private void Action(string title, Func<Task> action) {
+  private void AddAction(string title, Func<Task> action) {
     var button = new Button { Content = title, HorizontalAlignment = HorizontalAlignment.Left };
     // Only file and source errors become a notice; any other exception from the action propagates
     // out of the async void handler.
@@ -127,7 +127,7 @@ public sealed class SettingsWindow : Window {
   private async Task<bool> Confirm(string title, string text) {
     var window = new Window { Title = title, Width = 460, Height = 230, WindowStartupLocation = WindowStartupLocation.CenterOwner };
     var panel = new StackPanel { Margin = new Thickness(24), Spacing = 20 };
-    panel.Children.Add(new TextBlock { Text = text, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap });
+    panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap });
     var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
     var clear = new Button { Content = "Wyczyść" };
     clear.Click += (_, _) => window.Close(true);
