@@ -22,7 +22,7 @@ internal static class WindowDiagnostics
     /// </summary>
     public static async Task Run(Window window, MainModel model, string input)
     {
-        var report = new Dictionary<string, object?>
+        var options = new Dictionary<string, object?>
         {
             ["mode"] = "native-window",
             ["platform"] = RuntimeInformation.OSDescription,
@@ -48,7 +48,7 @@ internal static class WindowDiagnostics
             // is needed because Process values are cached from the last snapshot.
             await Task.Delay(800);
             process.Refresh();
-            report["idleWorkingSetMB"] = process.WorkingSet64 / (1024 * 1024);
+            options["idleWorkingSetMB"] = process.WorkingSet64 / (1024 * 1024);
 
             var entry = model.Items.First();
             await model.Play(entry, fromStart: false);
@@ -70,25 +70,25 @@ internal static class WindowDiagnostics
             var wall = Stopwatch.StartNew();
             await Task.Delay(10000);
             process.Refresh();
-            report["playing"] = model.Playback?.IsPlaying;
-            report["positionMs"] = model.Playback?.Position;
-            report["stats"] = model.Playback?.DiagnosticStats();
-            report["workingSetMB"] = process.WorkingSet64 / (1024 * 1024);
+            options["playing"] = model.Playback?.IsPlaying;
+            options["positionMs"] = model.Playback?.Position;
+            options["stats"] = model.Playback?.DiagnosticStats();
+            options["workingSetMB"] = process.WorkingSet64 / (1024 * 1024);
             // This is CPU time over wall time, divided by core count, giving a share of the whole
             // machine. For example, 2.4 s of CPU over 10 s on 8 cores gives 3.0.
-            report["cpuPercentOfMachine"] = Math.Round((process.TotalProcessorTime - cpu).TotalSeconds
+            options["cpuPercentOfMachine"] = Math.Round((process.TotalProcessorTime - cpu).TotalSeconds
                 / wall.Elapsed.TotalSeconds / Environment.ProcessorCount * 100d, 2);
-            report["peakWorkingSetMB"] = process.PeakWorkingSet64 / (1024 * 1024);
-            report["note"] = "Short live-channel test in a real native window; 10-second measurement after startup, muted output. Not a long-duration benchmark.";
+            options["peakWorkingSetMB"] = process.PeakWorkingSet64 / (1024 * 1024);
+            options["note"] = "Short live-channel test in a real native window; 10-second measurement after startup, muted output. Not a long-duration benchmark.";
             // Stats are serialized to JSON so their fields can be read by name without knowing the
             // returned type. GetProperty throws if a field is missing, and the catch records that
             // as a failure.
-            var stats = JsonSerializer.SerializeToElement(report["stats"]);
+            var stats = JsonSerializer.SerializeToElement(options["stats"]);
             if (model.Playback?.IsPlaying != true || stats.GetProperty("nativeWindowAttached").GetBoolean() != true
                 || stats.GetProperty("displayedPictures").GetInt64() < 1)
-                report["failed"] = true;
+                options["failed"] = true;
             // The tray icon is only recorded here. Its absence does not mark the run failed.
-            report["trayCreated"] = Application.Current is { } app && TrayIcon.GetIcons(app)?.Count > 0;
+            options["trayCreated"] = Application.Current is { } app && TrayIcon.GetIcons(app)?.Count > 0;
 
             // Compact mode round trip: 16:9 window, always on top, playback kept.
             var compact = window.FindControl<Button>("CompactButton");
@@ -96,7 +96,7 @@ internal static class WindowDiagnostics
             {
                 compact.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await Task.Delay(600);
-                report["compactWindow"] = new
+                options["compactWindow"] = new
                 {
                     width = window.Width, height = window.Height,
                     topmost = window.Topmost, playing = model.Playback.IsPlaying
@@ -104,7 +104,7 @@ internal static class WindowDiagnostics
                 // Compact mode must shrink the window to at most 600 wide, keep it topmost and
                 // keep playback running. The second click restores the normal window.
                 if (window.Width > 600 || !window.Topmost || !model.Playback.IsPlaying)
-                    report["failed"] = true;
+                    options["failed"] = true;
                 compact.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             }
 
@@ -121,21 +121,21 @@ internal static class WindowDiagnostics
                 mainWindow.ShowOverlay();
                 await Task.Delay(700);
                 if (screenshotPath is { Length: > 0 })
-                    report["screenshot"] = Screenshot.Capture(window, screenshotPath);
-                report["overlay"] = mainWindow.OverlayDiagnostics();
-                if (!mainWindow.OverlayWindowVisible) report["failed"] = true;
+                    options["screenshot"] = Screenshot.Capture(window, screenshotPath);
+                options["overlay"] = mainWindow.OverlayDiagnostics();
+                if (!mainWindow.OverlayWindowVisible) options["failed"] = true;
 
                 // Side panel: the same unified menu docked at the right.
                 mainWindow.OpenPanel("channels");
                 await Task.Delay(1500);
                 if (screenshotPath is { Length: > 0 })
-                    report["screenshotPanel"] = Screenshot.Capture(window,
+                    options["screenshotPanel"] = Screenshot.Capture(window,
                         Path.ChangeExtension(screenshotPath, null) + "-panel.png");
-                report["sidePanelKeepsPlayback"] = playbackService?.IsPlaying == true
+                options["sidePanelKeepsPlayback"] = playbackService?.IsPlaying == true
                     && playbackService.Entry?.Key == playbackKeyAtOverlay
                     && model.PanelChannels.Count > 0;
                 // The pattern "is false" works on the boxed bool stored in the dictionary.
-                if (report["sidePanelKeepsPlayback"] is false) report["failed"] = true;
+                if (options["sidePanelKeepsPlayback"] is false) options["failed"] = true;
                 mainWindow.ClosePlayerPanel();
                 mainWindow.KeepOverlay = false;
             }
@@ -148,14 +148,14 @@ internal static class WindowDiagnostics
             // playback. The later Show depends on this.
             window.Close();
             await Task.Delay(600);
-            report["backgroundAudio"] = new
+            options["backgroundAudio"] = new
             {
                 windowHidden = !window.IsVisible,
                 playing = playbackService?.IsPlaying,
                 videoTrack = playbackService?.Player.VideoTrack
             };
             if (window.IsVisible || playbackService?.IsPlaying != true || playbackService.BackgroundAudio is not true)
-                report["failed"] = true;
+                options["failed"] = true;
 
             window.Show();
             window.Activate();
@@ -167,7 +167,7 @@ internal static class WindowDiagnostics
             await Task.Delay(1200);
             var picturesAfterSettle = JsonSerializer.SerializeToElement(playbackService?.DiagnosticStats())
                 .GetProperty("displayedPictures").GetInt64();
-            report["restoreDetails"] = new
+            options["restoreDetails"] = new
             {
                 playing = playbackService?.IsPlaying, backgroundAudio = playbackService?.BackgroundAudio,
                 picturesAfterShow = picturesAfterShow,
@@ -176,16 +176,16 @@ internal static class WindowDiagnostics
             };
             if (window is MainWindow shownWindow)
             {
-                report["overlayAfterRestore"] = shownWindow.OverlayDiagnostics();
+                options["overlayAfterRestore"] = shownWindow.OverlayDiagnostics();
                 shownWindow.ShowOverlay();
                 await Task.Delay(300);
-                if (!shownWindow.OverlayWindowVisible) report["failed"] = true;
+                if (!shownWindow.OverlayWindowVisible) options["failed"] = true;
             }
-            report["videoRestored"] = playbackService?.IsPlaying == true
+            options["videoRestored"] = playbackService?.IsPlaying == true
                 && playbackService.BackgroundAudio is false && picturesAfterSettle > picturesAfterShow;
             if (playbackService?.IsPlaying != true || playbackService.BackgroundAudio is not false
                 || picturesAfterSettle <= picturesAfterShow)
-                report["failed"] = true;
+                options["failed"] = true;
 
             // The preference is reset to "stop" before stopping, so shutdown does not keep audio
             // running in the background.
@@ -194,13 +194,13 @@ internal static class WindowDiagnostics
         }
         catch (Exception error)
         {
-            report["failed"] = true;
-            report["errorType"] = error.GetType().Name;
+            options["failed"] = true;
+            options["errorType"] = error.GetType().Name;
         }
         finally
         {
             // The results are printed first, so output exists even if logout or shutdown throws.
-            Console.WriteLine(JsonSerializer.Serialize(report));
+            Console.WriteLine(JsonSerializer.Serialize(options));
             await model.Logout();
             // Poster downloads still running are awaited before shutdown.
             await Poster.Drain();
@@ -208,18 +208,18 @@ internal static class WindowDiagnostics
 
             // Remove this run's fresh temporary data directory. Normal users keep
             // their account, preferences, metadata cache, and recordings.
-            var dataDirectory = Path.GetFullPath(model.DataDirectory);
+            var verifyDirectory = Path.GetFullPath(model.DataDirectory);
             // GetTempPath ends with a separator, so it is trimmed before comparing it with
             // GetDirectoryName, which has none. The delete only runs for a direct child of the
             // temp root named "MineLin-verify-" plus a GUID, so a normal data directory never
             // matches.
             var temporaryRoot = Path.GetFullPath(Path.GetTempPath()).TrimEnd(Path.DirectorySeparatorChar);
-            if (Path.GetDirectoryName(dataDirectory)?.Equals(temporaryRoot,
+            if (Path.GetDirectoryName(verifyDirectory)?.Equals(temporaryRoot,
                     StringComparison.OrdinalIgnoreCase) == true
-                && Path.GetFileName(dataDirectory).StartsWith("MineLin-verify-", StringComparison.Ordinal)
-                && Guid.TryParse(Path.GetFileName(dataDirectory)["MineLin-verify-".Length..], out _)
-                && Directory.Exists(dataDirectory))
-                Directory.Delete(dataDirectory, recursive: true);
+                && Path.GetFileName(verifyDirectory).StartsWith("MineLin-verify-", StringComparison.Ordinal)
+                && Guid.TryParse(Path.GetFileName(verifyDirectory)["MineLin-verify-".Length..], out _)
+                && Directory.Exists(verifyDirectory))
+                Directory.Delete(verifyDirectory, recursive: true);
         }
     }
 }
