@@ -56,7 +56,7 @@ public sealed class EncryptedCache
             if (!File.Exists(file) || new FileInfo(file).Length > MaxStoredBytes + 32) return default;
             var data = File.ReadAllBytes(file);
             if (data.Length < 32) return default;
-            // Layout: 4-byte tag, 12-byte nonce at 4, 16-byte GCM tag at 16, ciphertext from 32.
+            // Layout: 4-byte magic, 12-byte nonce at 4, 16-byte GCM tag at 16, ciphertext from 32.
             // The 32-byte minimum covers an empty payload.
             var v2 = data.AsSpan(0, 4).SequenceEqual("JTV2"u8);
             if (!v2 && !data.AsSpan(0, 4).SequenceEqual("JTV1"u8)) return default;
@@ -77,7 +77,7 @@ public sealed class EncryptedCache
             finally { CryptographicOperations.ZeroMemory(plain); }
         }
         // Corrupt JTV2 gzip content is a cache miss, not a fatal error.
-        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or System.Text.Json.JsonException) { return default; }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or JsonException) { return default; }
     }
     public void Write<T>(string category, string id, T value)
     {

@@ -16,9 +16,9 @@ public static class EditionRules
     static EditionInfo Parse(string title, string group)
     {
         var labels = new List<string>();
-        if (Type.IsMatch(group)) labels.Add(group);
+        if (EditionMarker.IsMatch(group)) labels.Add(group);
         var brackets = Brackets.Matches(title).Select(x => x.Groups[1].Value).ToArray();
-        if (brackets.Any(Type.IsMatch)) labels.AddRange(brackets);
+        if (brackets.Any(EditionMarker.IsMatch)) labels.AddRange(brackets);
         var value = Regex.Replace(title, @"\s*\((19|20)\d{2}\)\s*$", "");
         // Up to three trailing quality words are stripped, e.g. "Film LEKTOR PL FHD 4K" becomes
         // "Film LEKTOR PL", so the suffix can match at the end.
@@ -35,16 +35,16 @@ public static class EditionRules
         var text = string.Join(" ", labels);
         bool Has(string pattern) => Regex.IsMatch(text, pattern, RegexOptions.IgnoreCase);
         var subtitles = Has(@"\b(NAPISY|NAPISAMI|SUBTITLES|SUBBED|SUB|PLSUB)\b");
-        var dub = Has(@"\bLEKTOR\b");
-        var audio = Has(@"\b(DUBBING|DUBBED|PLDUB)\b");
+        var voiceOver = Has(@"\bLEKTOR\b");
+        var dubbed = Has(@"\b(DUBBING|DUBBED|PLDUB)\b");
         // PL wins when both languages appear; without either, subtitles read "Z napisami".
         var lang = Has(@"\b(PL|POL)\b|PLSUB|PLDUB") ? " PL" : Has(@"\b(EN|ENG)\b") ? " EN" : "";
         var named = new List<string>();
-        if (dub) named.Add("Lektor" + lang);
-        if (audio) named.Add("Dubbing" + lang);
+        if (voiceOver) named.Add("Lektor" + lang);
+        if (dubbed) named.Add("Dubbing" + lang);
         if (subtitles) named.Add(lang.Length == 0 ? "Z napisami" : "Napisy" + lang);
         // Subtitle-only means subtitles named with no voice-over and no dubbing.
-        return new EditionInfo(named, subtitles && !dub && !audio);
+        return new EditionInfo(named, subtitles && !voiceOver && !dubbed);
     }
 
     public static EditionInfo Describe(Entry entry)
@@ -74,7 +74,7 @@ public static class EditionRules
             : info.Labels.Any(x => x is "Napisy PL" or "Napisy POL");
     }
 
-    private static readonly Regex Type = new(@"\b(NAPISY|NAPISAMI|SUBTITLES|SUBBED|SUB|PLSUB|LEKTOR|DUBBING|DUBBED|PLDUB)\b", RegexOptions.IgnoreCase);
+    private static readonly Regex EditionMarker = new(@"\b(NAPISY|NAPISAMI|SUBTITLES|SUBBED|SUB|PLSUB|LEKTOR|DUBBING|DUBBED|PLDUB)\b", RegexOptions.IgnoreCase);
     private static readonly Regex Brackets = new(@"[\[(]([^\[\]()]+)[\])]");
     private static readonly Regex Suffix = new(@"(?:\b(?:PL|EN)\s+)?\b(NAPISY|SUBTITLES|SUBBED|PLSUB|LEKTOR|DUBBING|DUBBED|PLDUB)(?:\s+(?:PL|EN))?$", RegexOptions.IgnoreCase);
     private static readonly Regex Prefix = new(@"^(?:(?:PL|EN)\s+)?(?:NAPISY|LEKTOR|DUBBING|SUBBED)(?:\s+(?:PL|EN))?\s*[-:|]\s+", RegexOptions.IgnoreCase);

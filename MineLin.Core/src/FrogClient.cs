@@ -127,8 +127,8 @@ public sealed class FrogClient : IDisposable
         // Stream paths have exactly four segments, kind/user/password/file; the user segment must
         // match the account's trimmed name, as addresses are built with it, otherwise the entry is
         // left unchanged.
-        var protocol = parts.Length == 4 && new[] { "live", "movie", "series" }.Contains(parts[0]);
-        if (!protocol || parts[1] != account.Username.Trim()) return entry;
+        var isStreamPath = parts.Length == 4 && new[] { "live", "movie", "series" }.Contains(parts[0]);
+        if (!isStreamPath || parts[1] != account.Username.Trim()) return entry;
         // Cached entries may hold an older password, so the password segment is replaced with the
         // current one each time an entry leaves the cache.
         parts[2] = account.Password;
@@ -157,7 +157,7 @@ public sealed class FrogClient : IDisposable
         using var document = await Json(account, section switch { Section.Live => "get_live_streams", Section.Movies => "get_vod_streams", _ => "get_series" }, token).ConfigureAwait(false);
         if (document.RootElement.ValueKind != JsonValueKind.Array) throw new SourceException("Nieprawidłowa odpowiedź katalogu.");
         var entries = new List<Entry>();
-        var identifiers = new HashSet<int>();
+        var usedNumbers = new HashSet<int>();
         foreach (var item in document.RootElement.EnumerateArray())
         {
             var id = JsonValues.Text(item, section == Section.Series ? "series_id" : "stream_id");
@@ -169,7 +169,7 @@ public sealed class FrogClient : IDisposable
             // starting at the current entry count plus one, so every entry keeps a unique positive
             // number; with numbers 1, 1, 2 the second item becomes 2 and the third, finding 2
             // taken, becomes 3.
-            if (number < 1 || !identifiers.Add(number)) { number = entries.Count + 1; while (!identifiers.Add(number)) number++; }
+            if (number < 1 || !usedNumbers.Add(number)) { number = entries.Count + 1; while (!usedNumbers.Add(number)) number++; }
             var extension = JsonValues.Text(item, "container_extension", section == Section.Live ? "ts" : "mp4");
             var raw = JsonValues.Text(item, "name", "Bez tytułu");
             entries.Add(Metadata(new(
@@ -197,7 +197,7 @@ public sealed class FrogClient : IDisposable
         // cache with a result the caller gave up on.
         token.ThrowIfCancellationRequested();
         cache?.Write("catalog", section.ToString(), entries);
-        return (IReadOnlyList<Entry>)entries;
+        return entries;
     }, token);
 
     private string Stream(Account account, string kind, string id, string ext) =>
@@ -260,14 +260,14 @@ public sealed class FrogClient : IDisposable
                 // The episode's own season field takes precedence over the group key when present.
                 var season = (int)JsonValues.Number(item, "season", group.Key);
                 var number = (int)JsonValues.Number(item, "episode_num", episodes.Count + 1);
-                var ep = JsonValues.Object(item, "info");
+                var episodeInfo = JsonValues.Object(item, "info");
                 var title = JsonValues.First(JsonValues.Text(item, "title"), $"{entry.Title} · S{season}:E{number}");
                 episodes.Add(new Episode(season, number, Metadata(Metadata(new(
                     "episode-" + id, CatalogRules.Title(title, Section.Series), Section.Series, entry.Group,
                     JsonValues.First(JsonValues.Text(item, "direct_source"), Stream(account, "series", id, JsonValues.Text(item, "container_extension", "mp4"))),
-                        JsonValues.First(JsonValues.Text(ep, "movie_image"), entry.Poster), JsonValues.Text(ep, "plot"), entry.Year,
+                        JsonValues.First(JsonValues.Text(episodeInfo, "movie_image"), entry.Poster), JsonValues.Text(episodeInfo, "plot"), entry.Year,
                         0, 0, entry.Id, season, number, title, result.Quality, "", null,
-                        result.AudioLanguages, result.SubtitleLanguages, result.Tags, result.SubtitlesOnly, 0), item), ep)));
+                        result.AudioLanguages, result.SubtitleLanguages, result.Tags, result.SubtitlesOnly, 0), item), episodeInfo)));
             }
         }
         // Episodes are sorted by season then number, since object keys and array order from the

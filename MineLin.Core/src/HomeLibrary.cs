@@ -34,7 +34,7 @@ public static class HomeLibraryRules
     // The pinned session title goes first so it wins as latest even with no play time, and
     // DistinctBy keeps only its first copy.
     var history = (pinned == null
-        ? (IEnumerable<Entry>)mediaHistory
+        ? mediaHistory
         : [pinned, .. mediaHistory])
       .DistinctBy(x => x.Key)
       .ToArray();

@@ -126,8 +126,7 @@ public sealed class LibraryStore
         // persist only when a later locked call saves.
         lock (gate)
         {
-            var cycle = (Cycles.GetValueOrDefault(entry.Key) ?? new()).Begin(position, duration);
-            Cycles[entry.Key] = cycle;
+            Cycles[entry.Key] = (Cycles.GetValueOrDefault(entry.Key) ?? new()).Begin(position, duration);
             // Świadomie otwierany początek daje ekran startowy. Przygotowanie do wznowienia
             // nie przesuwa jeszcze historii, więc przerwana wcześniejsza próba nie znika.
             if (position <= 30_000) Completed.Remove(entry.Key);

@@ -41,11 +41,11 @@ public static class RecommendationRules
         var meaningful = anchor.Category is not ("" or "Pozostałe" or "Filmy" or "Seriale");
         var similar = candidates.Where(x => !partKeys.Contains(x.Key)).Select(x =>
         {
-            var release2 = int.TryParse(anchor.Year, out var release) && int.TryParse(x.Year, out var candidateYear) ? Math.Abs(release - candidateYear) : int.MaxValue;
+            var yearGap = int.TryParse(anchor.Year, out var anchorYear) && int.TryParse(x.Year, out var candidateYear) ? Math.Abs(anchorYear - candidateYear) : int.MaxValue;
             // Same meaningful category adds 100, each shared title word adds 20, and the year gap
             // adds 10 minus the gap when it is under 10. At least 20 points are required, so a
             // close year alone never qualifies.
-            var score = (meaningful && x.Category == anchor.Category ? 100 : 0) + Words(x.Title).Count(tokens.Contains) * 20 + (release2 < 10 ? 10 - release2 : 0);
+            var score = (meaningful && x.Category == anchor.Category ? 100 : 0) + Words(x.Title).Count(tokens.Contains) * 20 + (yearGap < 10 ? 10 - yearGap : 0);
             return (Entry: x, Score: score);
         }).Where(x => x.Score >= 20).OrderByDescending(x => x.Score).ThenByDescending(x => x.Entry.Rating ?? 0).ThenBy(x => x.Entry.Key, StringComparer.Ordinal).Take(6).Select(x => x.Entry).ToArray();
         return new RelatedTitles(parts, similar);

@@ -24,7 +24,7 @@ public sealed class VariantIndex
             {
                 // Channels sharing a cleaned name split by EPG id only when two or more distinct
                 // non-empty ids appear; items without an id then stay alone under their own key.
-                IEnumerable<IReadOnlyList<Entry>> epgGroups = candidate.Select(x => x.EpgId.Trim().ToLowerInvariant()).Where(x => x.Length > 0).Distinct().ToArray().Length <= 1
+                IEnumerable<IReadOnlyList<Entry>> epgGroups = candidate.Select(x => x.EpgId.Trim().ToLowerInvariant()).Where(x => x.Length > 0).Distinct().Count() <= 1
                     ? new[] { candidate.ToArray() }
                     : candidate.GroupBy(x => { var id = x.EpgId.Trim().ToLowerInvariant(); return id.Length > 0 ? id : x.Key; })
                         .Select(g => g.ToArray()).ToArray();
@@ -41,14 +41,14 @@ public sealed class VariantIndex
         }
         else
         {
-            foreach (var candidate in realItems.GroupBy(e => (e.Section, VariantTitle(e), Year(e))))
+            foreach (var candidate in realItems.GroupBy(e => (e.Section, Title: VariantTitle(e), Year: Year(e))))
             {
                 var group = candidate.ToArray();
                 // Titles merge only with a non-empty title, outside Live, and with a year or a
                 // quality marker to back the match, so two different shows with the same bare
                 // title stay apart.
-                if (group.Length > 1 && candidate.Key.Item2.Length > 0 && group[0].Section != Section.Live &&
-                    (candidate.Key.Item3.Length > 0 || group.Any(e => e.Quality.Length > 0 ||
+                if (group.Length > 1 && candidate.Key.Title.Length > 0 && group[0].Section != Section.Live &&
+                    (candidate.Key.Year.Length > 0 || group.Any(e => e.Quality.Length > 0 ||
                         Quality.IsMatch(e.RawTitle.Length > 0 ? e.RawTitle : e.Title) || Quality.IsMatch(e.Group))))
                     groups.Add(group);
                 else

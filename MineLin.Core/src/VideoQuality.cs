@@ -82,7 +82,7 @@ public static partial class VideoQuality
         var match = HardwareLine().Match(message);
         // Trims the captured decoder name because the greedy group can pick up surrounding
         // whitespace.
-        return match?.Success == true ? match.Groups[1].Value.Trim() : null;
+        return match.Success ? match.Groups[1].Value.Trim() : null;
     }
 
     [GeneratedRegex(@"Using (.+) for hardware decoding")]
