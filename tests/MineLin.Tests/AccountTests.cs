@@ -29,10 +29,10 @@ public sealed class AccountTests : IAsyncLifetime
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
-        System.Environment.SetEnvironmentVariable("MINELIN_SOURCE", $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/");
+        Environment.SetEnvironmentVariable("MINELIN_SOURCE", $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/");
         free.Stop();
-        System.Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", "unix:path=/nonexistent");
-        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("minelin-xdg-").FullName);
+        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", "unix:path=/nonexistent");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("minelin-xdg-").FullName);
     }
 
     const string Demo = "demo", DemoPassword = "haslo-demo-12345";
@@ -230,7 +230,7 @@ public sealed class AccountTests : IAsyncLifetime
         if (store.Available)
         {
             Assert.StartsWith("Nie udało się zapisać zmian w zapamiętanych kontach", model.Error);
-            Assert.Contains("[AccountStore] MineLin.Core.SourceException", File.ReadAllText(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "MineLin", "logs", "errors.log")));
+            Assert.Contains("[AccountStore] MineLin.Core.SourceException", File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MineLin", "logs", "errors.log")));
         }
     }
 
@@ -252,7 +252,7 @@ public sealed class AccountTests : IAsyncLifetime
         var model = Model();
         model.Unexpected(new InvalidOperationException("GET http://127.0.0.1:1/live/demo/tajne-haslo/7.ts"));
         Assert.StartsWith("Wystąpił nieoczekiwany błąd.", model.Error);
-        var log = File.ReadAllText(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "MineLin", "logs", "errors.log"));
+        var log = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MineLin", "logs", "errors.log"));
         Assert.Contains("[UI] System.InvalidOperationException: GET <adres>", log);
         Assert.DoesNotContain("tajne-haslo", log);
     }

@@ -40,11 +40,11 @@ public sealed class PlaybackTests
         var channels = s.Model.Channels;
         await s.Model.Play(await s.Find(Section.Live, channels[0].Title));
         await Until(() => s.Model.Playback!.IsPlaying);
-        s.Key(Avalonia.Input.Key.PageUp);
+        s.Key(Key.PageUp);
         await Until(() => s.Playing == channels[1].Title && s.Model.HasLastChannel);
-        s.Key(Avalonia.Input.Key.Back);
+        s.Key(Key.Back);
         await Until(() => s.Playing == channels[0].Title && s.Model.Playback!.IsPlaying);
-        s.Key(Avalonia.Input.Key.PageDown);
+        s.Key(Key.PageDown);
         await Until(() => s.Playing == channels[^1].Title);
         // A malformed address fails its Play; the media left behind still reports.
         await Assert.ThrowsAsync<UriFormatException>(() => s.Model.Play(channels[0] with { Url = "bez adresu" }));
@@ -74,9 +74,9 @@ public sealed class PlaybackTests
         await s.Model.Open(await s.Find(Section.Series, "Miasto nocą"));
         await s.Model.PlayDetail();
         await Until(() => s.Playing.EndsWith("S01E01") && s.Model.Playback!.IsPlaying);
-        s.Key(Avalonia.Input.Key.N, RawInputModifiers.Shift);
+        s.Key(Key.N, RawInputModifiers.Shift);
         await Until(() => s.Playing.EndsWith("S01E02"));
-        s.Key(Avalonia.Input.Key.P, RawInputModifiers.Shift);
+        s.Key(Key.P, RawInputModifiers.Shift);
         await Until(() => s.Playing.EndsWith("S01E01") && s.Model.Playback!.IsPlaying);
         // In the credits the end card offers the following episode; its Oglądaj plays it.
         s.Model.Playback!.Seek(7300);
@@ -145,23 +145,23 @@ public sealed class PlaybackTests
         await using var s = await SignIn();
         await s.Model.Play(await s.Find(Section.Live, "Info 24"));
         await Until(() => s.Model.Playback!.IsPlaying);
-        s.Key(Avalonia.Input.Key.Enter);
+        s.Key(Key.Enter);
         var channels = s.Window.FindControl<ListBox>("PanelChannelList")!;
         await Until(() => channels.IsEffectivelyVisible && channels.SelectedItem is ChannelRow { Title: "Info 24" });
         channels.SelectedIndex = 2;
-        channels.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+        channels.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
         await Until(() => s.Playing == "Sport Extra");
-        s.Key(Avalonia.Input.Key.G);
+        s.Key(Key.G);
         await Until(() => s.Window.FindControl<Control>("GuidePage")!.IsEffectivelyVisible && s.Model.PanelGuideTitle == "3 · Sport Extra" && s.Model.PanelGuide.Count > 0);
 
         await s.Model.Open(await s.Find(Section.Series, "Miasto nocą"));
         await s.Model.PlayDetail();
         await Until(() => s.Playing.EndsWith("S01E01"));
-        s.Key(Avalonia.Input.Key.Enter);
+        s.Key(Key.Enter);
         var episodes = s.Window.FindControl<ListBox>("PanelEpisodeList")!;
         await Until(() => episodes.IsEffectivelyVisible && episodes.SelectedItem is EpisodeRow { Label: "S1:E1" });
         episodes.SelectedIndex = 3;
-        episodes.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+        episodes.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
         await Until(() => s.Playing.EndsWith("S02E01"));
     }
 

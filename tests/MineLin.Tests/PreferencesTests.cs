@@ -6,7 +6,7 @@ namespace MineLin.Tests;
 public sealed class PreferencesTests : IDisposable
 {
     readonly string directory = Directory.CreateTempSubdirectory("minelin-settings-").FullName;
-    string File => Path.Combine(directory, "settings.json");
+    string SettingsFile => Path.Combine(directory, "settings.json");
 
     public void Dispose() => Directory.Delete(directory, true);
 
@@ -48,11 +48,11 @@ public sealed class PreferencesTests : IDisposable
     [Fact]
     public void LoadingDropsRetiredKeysAndSurvivesDamage()
     {
-        System.IO.File.WriteAllText(File, """{"quality":"hd","theme":"light","clock":5}""");
+        File.WriteAllText(SettingsFile, """{"quality":"hd","theme":"light","clock":5}""");
         var preferences = new AppPreferences(directory);
         Assert.Equal(("light", true), (preferences.String("theme"), preferences.Bool("clock")));
-        Assert.DoesNotContain("quality", System.IO.File.ReadAllText(File));
-        System.IO.File.WriteAllText(File, "not json");
+        Assert.DoesNotContain("quality", File.ReadAllText(SettingsFile));
+        File.WriteAllText(SettingsFile, "not json");
         Assert.Equal("dark", new AppPreferences(directory).String("theme"));
     }
 }

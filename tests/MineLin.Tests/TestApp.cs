@@ -14,7 +14,7 @@ namespace MineLin.Tests;
 /// <summary>The program's own App under Avalonia's headless platform, for the window tests.</summary>
 public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<MineLin.Desktop.App>()
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
