@@ -410,7 +410,7 @@ public sealed class PlaybackService : INotifyPropertyChanged, IDisposable
         try
         {
             return media is null
-                ? default(PlaybackFault)
+                ? PlaybackFault.Transmission
                 : LiveReconnectPolicy.Classify(media.Statistics.DemuxReadBytes, media.Statistics.DecodedVideo + media.Statistics.DecodedAudio);
         }
         finally { transition.Release(); }
